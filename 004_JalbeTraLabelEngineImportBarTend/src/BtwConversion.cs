@@ -74,7 +74,7 @@ public static class BtwTemplateConverter
                     var field = new CustomField
                     {
                         Name = UniqueName(decision.DisplayName, usedNames),
-                        FieldType = CustomFieldType.Text,
+                        FieldType = CustomFieldType.StaticText,
                         DefaultValue = decision.StaticText
                     };
                     result.CustomFields.Add(field);
@@ -89,7 +89,7 @@ public static class BtwTemplateConverter
                     var field = new CustomField
                     {
                         Name = UniqueName(decision.DisplayName, usedNames),
-                        FieldType = dynamic ? CustomFieldType.DateTime : CustomFieldType.StaticDateTime,
+                        FieldType = dynamic ? CustomFieldType.PrintDateTime : CustomFieldType.CurrentDateTime,
                         DateTimeFormat = decision.DateTimeFormat
                     };
                     result.CustomFields.Add(field);
@@ -143,22 +143,22 @@ public static class BtwTemplateConverter
         var definition = new QrDefinition
         {
             DisplayName = decision.DisplayName,
-            Symbology = decision.Action == BtwImportAction.Code128 ? BarcodeSymbology.Code128 : BarcodeSymbology.QrCode
+            Symbology = decision.Action == BtwImportAction.Code128 ? BarcodeSymbology.Code128 : BarcodeSymbology.Qr
         };
         // Only QR codes with payload parts use application identifiers; Code 128 and QR codes
         // without parts fall back to plain text.
         if (decision.Action == BtwImportAction.QrCode && decision.QrParts.Count > 0)
         {
-            definition.PayloadMode = QrPayloadMode.ApplicationIdentifiers;
+            definition.PayloadMode = QrPayloadMode.Gs1ElementString;
             for (int i = 0; i < decision.QrParts.Count; i++)
             {
                 var part = decision.QrParts[i];
                 definition.PayloadParts.Add(new QrPayloadPart
                 {
                     Prefix = part.ApplicationIdentifier,
-                    SourceType = part.Field != null ? QrValueSourceType.ExistingField
-                        : part.DateTimeFormat != null ? QrValueSourceType.DateTime
-                        : QrValueSourceType.StaticValue,
+                    SourceType = part.Field != null ? QrValueSourceType.CsvField
+                        : part.DateTimeFormat != null ? QrValueSourceType.DateTimeStamp
+                        : QrValueSourceType.Constant,
                     SourceFieldKey = part.Field?.Key.Trim() ?? "",
                     DateTimeFormat = part.DateTimeFormat ?? "yyyyMMddHHmmss",
                     ConstantValue = part.ConstantValue ?? "",

@@ -95,7 +95,7 @@ public static class BtwImportPlanner
             FontSizePt = Math.Round((obj.FontSizePt ?? 10) * 2, MidpointRounding.AwayFromZero) / 2,
             Bold = obj.Bold,
             HAlignment = ((int)obj.Anchor % 3) switch { 0 => TextHorizontalAlignment.Left, 1 => TextHorizontalAlignment.Center, _ => TextHorizontalAlignment.Right },
-            VAlignment = ((int)obj.Anchor / 3) switch { 0 => TextVerticalAlignment.Top, 1 => TextVerticalAlignment.Middle, _ => TextVerticalAlignment.Bottom }
+            VAlignment = ((int)obj.Anchor / 3) switch { 0 => TextVerticalAlignment.Top, 1 => TextVerticalAlignment.Center, _ => TextVerticalAlignment.Bottom }
         };
         var issues = decision.Issues;
 

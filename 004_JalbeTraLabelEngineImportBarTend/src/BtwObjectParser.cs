@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using System.Text.RegularExpressions;
-using JalbeTra.LabelEngine.Barcodes;
-using JalbeTra.LabelEngine.Core.Models;
 
 namespace JalbeTra.LabelEngine.Import.BarTender;
 
@@ -654,7 +652,7 @@ public static class BtwObjectParser
         {
             BtwClassTag tag;
             int afterTag;
-            if (declarationsByOffset.TryGetValue(offset, out BtwClassDeclaration? declaration))
+            if (declarationsByOffset.TryGetValue(offset, out BtwClassDeclaration declaration))
             {
                 afterTag = offset + 6 + declaration.ClassName.Length;
                 tag = new BtwClassTag(BtwClassTagKind.NewClass, offset, declaration.ClassName, declaration.Schema, 0);

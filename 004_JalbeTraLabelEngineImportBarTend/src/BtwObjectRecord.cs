@@ -22,20 +22,20 @@ internal sealed class BtwObjectRecord
     /// Position values are carried as the raw integers read from the layout, with no unit
     /// conversion here.
     /// </summary>
-    public int X { get; init; }
+    public int X { get; set; }
 
-    public int Y { get; init; }
+    public int Y { get; set; }
 
-    public string? PrintCondition { get; init; }
+    public string? PrintCondition { get; set; }
 
     /// <summary>
     /// Byte offset, within the layout stream, of the object's name-prefix byte: the byte
     /// immediately before the UTF-16 object name.
     /// </summary>
-    public int AnchorByte { get; init; }
+    public int AnchorByte { get; set; }
 
-    public string? Name { get; init; }
+    public string? Name { get; set; }
 
     /// <summary>Byte offset, within the layout stream, where the class body begins.</summary>
-    public int BodyStart { get; init; }
+    public int BodyStart { get; set; }
 }
