@@ -53,7 +53,7 @@ public sealed class PdfLabelRenderer
                     continue;
                 var payload = _gs1.BuildQrPayloadBytes(def, row);
 
-                var png = _qr.RenderPng(payload, 8, 2, BarcodeSymbology.Qr);
+                var png = _qr.RenderPng(payload, 8, 2, def.Symbology);
 
                 using var ms = new MemoryStream(png);
 

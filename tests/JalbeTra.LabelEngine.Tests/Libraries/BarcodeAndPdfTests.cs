@@ -1,0 +1,72 @@
+using System.Text;
+using JalbeTra.LabelEngine.Barcodes;
+using JalbeTra.LabelEngine.Core;
+using JalbeTra.LabelEngine.Pdf;
+using SixLabors.ImageSharp;
+
+namespace JalbeTra.LabelEngine.Tests.Libraries;
+
+public class BarcodeAndPdfTests
+{
+    [Fact]
+    public void RenderPng_QrIsSquareAndScalesWithModulesAndMargin()
+    {
+        var renderer = new ZxingQrCodeRenderer();
+        var payload = Encoding.ASCII.GetBytes("HELLO");
+
+        var small = Image.Identify(renderer.RenderPng(payload, 1, 0));
+        var large = Image.Identify(renderer.RenderPng(payload, 3, 4));
+
+        // Version 1 QR is 21 modules; the margin adds 4 modules on each side before scaling.
+        Assert.Equal((21, 21), (small.Width, small.Height));
+        Assert.Equal((3 * (21 + 8), 3 * (21 + 8)), (large.Width, large.Height));
+    }
+
+    [Fact]
+    public void RenderPng_Code128IsWideWithItsFixedBarHeight()
+    {
+        var renderer = new ZxingQrCodeRenderer();
+        var payload = Encoding.ASCII.GetBytes("ABC-123");
+
+        var one = Image.Identify(renderer.RenderPng(payload, 1, 10, BarcodeSymbology.Code128));
+        var two = Image.Identify(renderer.RenderPng(payload, 2, 10, BarcodeSymbology.Code128));
+
+        Assert.Equal(480, one.Height);
+        Assert.Equal(2 * one.Width, two.Width);
+        Assert.True(one.Width > one.Height / 10);
+    }
+
+    [Fact]
+    public void Render_GivesOnePagePerRowAndCopyAtTheLabelSize()
+    {
+        var definition = new QrDefinition { PayloadMode = QrPayloadMode.PlainText, PlainTextTemplate = "{Part}" };
+        var template = new Templates
+        {
+            Id = "t", WidthIn = 2, HeightIn = 1,
+            Text = new() { new TextElement { FieldKey = "Part", XIn = 0.1, YIn = 0.1 } },
+            QrCodes = new() { new QrElement { DefinitionId = definition.Id, XIn = 1, SizeIn = 0.8 } }
+        };
+        var renderer = new PdfLabelRenderer(new ZxingQrCodeRenderer(), new QrPayloadBuilder(new SystemClock()),
+            id => id == definition.Id ? definition : null);
+        var rows = new[]
+        {
+            new LabelRow { Fields = new() { ["Part"] = "A1" }, Copies = 2 },
+            new LabelRow { Fields = new() { ["Part"] = "B2" } }
+        };
+
+        var pdf = Encoding.Latin1.GetString(renderer.Render(template, rows));
+
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Contains("/Count 3", pdf);
+        Assert.Contains("/MediaBox [0 0 144 72]", pdf);
+    }
+
+    [Fact]
+    public void Render_WithNoRowsThrows()
+    {
+        var template = new Templates { Id = "t", WidthIn = 2, HeightIn = 1, Text = new(), QrCodes = new() };
+        var renderer = new PdfLabelRenderer(new ZxingQrCodeRenderer(), new QrPayloadBuilder(new SystemClock()), _ => null);
+
+        Assert.Throws<InvalidOperationException>(() => renderer.Render(template, Array.Empty<LabelRow>()));
+    }
+}
