@@ -28,12 +28,13 @@ public class BarcodeAndPdfTests
         var renderer = new ZxingQrCodeRenderer();
         var payload = Encoding.ASCII.GetBytes("ABC-123");
 
+        var bare = Image.Identify(renderer.RenderPng(payload, 1, 0, BarcodeSymbology.Code128));
         var one = Image.Identify(renderer.RenderPng(payload, 1, 10, BarcodeSymbology.Code128));
         var two = Image.Identify(renderer.RenderPng(payload, 2, 10, BarcodeSymbology.Code128));
 
         Assert.Equal(480, one.Height);
+        Assert.Equal(bare.Width + 2 * 10, one.Width);
         Assert.Equal(2 * one.Width, two.Width);
-        Assert.True(one.Width > one.Height / 10);
     }
 
     [Fact]
