@@ -15,6 +15,44 @@ public static class BtwImportPlanner
     private const double DefaultTemplateHeightIn = 2.0;
 
     /// <summary>
+    /// Plans the import of <paramref name="source"/>: one decision per data field and per object,
+    /// and the label size. Without <paramref name="isFontInstalled"/> every font counts as
+    /// installed.
+    /// </summary>
+    public static BtwImportPlan Plan(ImportedBtwTemplate source, Func<string, bool>? isFontInstalled = null)
+    {
+        var fields = BuildFields(source);
+        // Keys must differ by more than case, because print rows look fields up case-insensitively.
+        var usedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var field in fields.Values)
+        {
+            field.Key = SuggestKey(field.BarTenderName, usedKeys);
+            field.UsageCount = source.Objects.Count(o => o.SourceFieldName == field.BarTenderName
+                || o.PayloadHints.Any(h => h.SourceFieldName == field.BarTenderName));
+        }
+
+        // The file's own size wins; without it the label reaches the far edges of the objects
+        // whose size is known; without those it gets the default size.
+        var sized = source.Objects.Where(o => o.WidthIn > 0 && o.HeightIn > 0).ToList();
+        bool recovered = source.Metadata.TemplateWidthIn is null && sized.Count > 0;
+        var plan = new BtwImportPlan
+        {
+            Source = source,
+            WidthIn = Round(source.Metadata.TemplateWidthIn ?? (recovered ? sized.Max(o => o.XIn + o.WidthIn!.Value) : DefaultTemplateWidthIn)),
+            HeightIn = Round(source.Metadata.TemplateHeightIn ?? (recovered ? sized.Max(o => o.YIn + o.HeightIn!.Value) : DefaultTemplateHeightIn)),
+            SizeRecovered = recovered
+        };
+        plan.Objects.AddRange(source.Objects.Select(o => BuildObject(o, fields, isFontInstalled)));
+        // QR parts can name other objects, so they are built once every object has its decision.
+        foreach (var qr in plan.Objects.Where(o => o.Action == BtwImportAction.QrCode))
+        {
+            BuildQrParts(qr, plan, fields);
+        }
+        plan.Fields.AddRange(fields.Values);
+        return plan;
+    }
+
+    /// <summary>
     /// Keys are BarTender names compared ordinally, so names differing only in case become separate
     /// fields.
     /// </summary>
