@@ -1,0 +1,39 @@
+using System.Text;
+using JalbeTra.LabelEngine.Import.BarTender;
+
+namespace JalbeTra.LabelEngine.Tests.Import;
+
+public class BtwImporterTests
+{
+    [Fact]
+    public void Import_reads_metadata_text_with_font_and_barcode_with_field()
+    {
+        var imported = BtwImporter.Import(BtwSample.Build());
+
+        var meta = imported.Metadata;
+        Assert.Equal((113002, "2022 R8", "Zebra ZT410", "Sample label", 4.0, 2.0),
+            (meta.ArchiveVersion, meta.ApplicationVersion, meta.PrinterName, meta.Title, meta.TemplateWidthIn, meta.TemplateHeightIn));
+        Assert.Empty(imported.Warnings);
+        Assert.Equal("ABC-123", Assert.Single(imported.NamedDataSources, s => s.Name == "PartNumber").SampleValue);
+
+        var text = imported.Objects.Single(o => o.OriginalName == "Greeting");
+        Assert.Equal((BtwImportedObjectType.Text, BtwDataSourceKind.Embedded, "Hello world"), (text.Type, text.DataSourceKind, text.StaticText));
+        Assert.Equal(("Arial", 10.0, true), (text.FontName, text.FontSizePt, text.Bold));
+        Assert.Equal((0.5, 0.3, 1.5, 0.3, ImportConfidence.Exact), (text.XIn, text.YIn, text.WidthIn, text.HeightIn, text.SizeConfidence));
+
+        var barcode = imported.Objects.Single(o => o.OriginalName == "Barcode1");
+        Assert.Equal((BtwImportedObjectType.Code128, BtwDataSourceKind.NamedDataSource, "PartNumber", "ABC-123"),
+            (barcode.Type, barcode.DataSourceKind, barcode.SourceFieldName, barcode.SampleValue));
+        // Without an exact size in the file, the barcode is measured in the preview.
+        Assert.Equal((0.5, 1.2, 1.0, 0.4, ImportConfidence.Inferred), (barcode.XIn, barcode.YIn, barcode.WidthIn, barcode.HeightIn, barcode.SizeConfidence));
+    }
+
+    [Theory]
+    [InlineData("%PDF-1.7 a PDF, not a label", "Not a BarTender document: no header terminator found.")]
+    [InlineData("Label File\r\nDocument: ArchiveVersion=113002\r\n\u001A", "Not a BarTender document: missing 'Bar Tender Format File' header.")]
+    public void Import_rejects_bytes_that_are_not_a_BarTender_document(string content, string message)
+    {
+        var error = Assert.Throws<BtwFormatException>(() => BtwImporter.Import(Encoding.ASCII.GetBytes(content)));
+        Assert.Equal(message, error.Message);
+    }
+}
