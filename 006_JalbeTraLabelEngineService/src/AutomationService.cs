@@ -148,10 +148,10 @@ public sealed class AutomationService : ServiceBase
             var outcome = _licenseService!.RefreshAsync(false, CancellationToken.None).GetAwaiter().GetResult();
             switch (outcome)
             {
-                case LicenseRefreshOutcome.Updated:
+                case LicenseRefreshOutcome.Refreshed:
                     AutomationLogService.Info("License refreshed from the licensing server (renewal or entitlement change).");
                     break;
-                case LicenseRefreshOutcome.RevokedByServer:
+                case LicenseRefreshOutcome.Revoked:
                     AutomationLogService.Warning("The licensing server reports this license as revoked; stopping automation.");
                     // Forces the license to be re-applied on this tick.
                     _lastLicenseCheckUtc = DateTime.MinValue;

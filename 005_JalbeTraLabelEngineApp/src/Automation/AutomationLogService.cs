@@ -37,7 +37,7 @@ public static class AutomationLogService
         Write(AutomationLogLevel.Success, message, jobName, filePath);
 
     public static void Error(string message, Exception? exception = null, string? jobName = null, string? filePath = null) =>
-        Write(AutomationLogLevel.Warning, message, jobName, filePath, exception);
+        Write(AutomationLogLevel.Error, message, jobName, filePath, exception);
 
     private static void Write(AutomationLogLevel level, string message, string? jobName = null, string? filePath = null, Exception? exception = null)
     {

@@ -5,6 +5,7 @@ using System.Text;
 using JalbeTra.LabelEngine.Core;
 
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Primitives;
@@ -83,7 +84,7 @@ namespace JalbeTra.LabelEngine.App.Automation
                         return Results.StatusCode(StatusCodes.Status403Forbidden);
                     }
 
-                    if (settings.BindMode == ApiListenerBindMode.Public && settings.RequireForwardedHttps && !RequestLooksHttps(request))
+                    if (settings.BindMode == ApiListenerBindMode.PublicAdvanced && settings.RequireForwardedHttps && !RequestLooksHttps(request))
                     {
                         ApiRequestLogService.Warn($"POST rejected because HTTPS/forwarded HTTPS is required. jobId={jobId}, remoteIp={remoteIp}");
                         return Results.BadRequest("HTTPS is required for public API mode.");
@@ -91,7 +92,7 @@ namespace JalbeTra.LabelEngine.App.Automation
 
                     // This throws instead of returning, so the catch below turns it into a 500
                     // "Print job Failed" rather than a 4xx.
-                    if (settings.BindMode is ApiListenerBindMode.Lan or ApiListenerBindMode.Public)
+                    if (settings.BindMode is ApiListenerBindMode.Lan or ApiListenerBindMode.PublicAdvanced)
                     {
                         if (!settings.RequireApiKey || string.IsNullOrWhiteSpace(settings.ApiKey))
                         {

@@ -169,7 +169,7 @@ namespace JalbeTra.LabelEngine.App.Automation
                         ? Guid.NewGuid().ToString("N")
                         : placedQr.DefinitionId,
                     DisplayName = "Recovered QR",
-                    PayloadMode = QrPayloadMode.SmartParts,
+                    PayloadMode = QrPayloadMode.Gs1ElementString,
                     PayloadParts = new List<QrPayloadPart>
                     {
                         new()
@@ -189,7 +189,7 @@ namespace JalbeTra.LabelEngine.App.Automation
                         new()
                         {
                             Prefix = "250",
-                            SourceType = QrValueSourceType.PrintDate,
+                            SourceType = QrValueSourceType.DateTimeStamp,
                             DateTimeFormat = "yyyyMMddHHmmss",
                             AppendGroupSeparator = false
                         }

@@ -314,8 +314,8 @@ public sealed class LicenseService : ILicenseService
         // file, a refresh is due at once.
         var lastStamp = File.Exists(RefreshStampPath) ? File.GetLastWriteTimeUtc(RefreshStampPath) : DateTime.MinValue;
         // Depends on the current Status, so Initialize must run first for urgent cadence to apply.
-        var urgent = Status.Result is LicenseValidationResult.Expired or LicenseValidationResult.VersionNotEntitled or LicenseValidationResult.MajorVersionMissing
-            || Status.SubscriptionPhase is SubscriptionPhase.Grace or SubscriptionPhase.LapsedInMajor;
+        var urgent = Status.Result is LicenseValidationResult.Expired or LicenseValidationResult.VersionNotEntitled
+            || Status.SubscriptionPhase is SubscriptionPhase.InGrace;
         var interval = urgent ? UrgentRefreshInterval : NormalRefreshInterval;
         return DateTime.UtcNow - lastStamp >= interval;
     }

@@ -6,15 +6,6 @@ namespace JalbeTra.LabelEngine.App.Relay;
 /// <summary>
 /// Local runtime state of the Cloud Relay agent, polled by the UI through a status file.
 /// </summary>
-public enum RelayAgentState
-{
-    Stopped,
-    Idle,
-    Connected,
-    Reconnecting,
-    NeedsPairing
-}
-
 public sealed class RelayAgentStatus
 {
     /// <summary>

@@ -65,7 +65,7 @@ internal static class RelayDoorbell
                 onConnectedChanged(false);
                 return Task.CompletedTask;
             };
-            hub.Reconnected += async _ =>
+            hub.Reconnected += async connectionId =>
             {
                 try
                 {
