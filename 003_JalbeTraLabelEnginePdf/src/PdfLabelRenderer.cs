@@ -65,8 +65,10 @@ public sealed class PdfLabelRenderer
                 double y = Units.InchesToPoints(qe.YIn);
 
                 double size = Units.InchesToPoints(qe.SizeIn);
+                // Code 128 is drawn at the element's width x height, as on screen; QR stays square.
+                double height = def.Symbology == BarcodeSymbology.Code128 ? Units.InchesToPoints(qe.HeightIn) : size;
 
-                gfx.DrawImage(img, x, y, size, size);
+                gfx.DrawImage(img, x, y, size, height);
             }
         }
 
