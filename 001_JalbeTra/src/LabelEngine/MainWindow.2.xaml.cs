@@ -862,10 +862,10 @@ public partial class MainWindow : Window
     {
         // The flag stops overlapping refreshes, because a tick or a manual refresh can arrive
         // while an earlier refresh is still awaiting the network. A call that arrives during a
-        // refresh returns Skipped without changing the status.
+        // refresh returns NotDue without changing the status.
         if (_licenseMaintenanceRunning)
         {
-            return Licensing.LicenseRefreshOutcome.Skipped;
+            return Licensing.LicenseRefreshOutcome.NotDue;
         }
 
         _licenseMaintenanceRunning = true;

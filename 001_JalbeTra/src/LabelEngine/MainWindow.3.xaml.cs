@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         LicenseRefreshOutcome outcome;
         try
         {
-            outcome = await LicenseMaintenanceAsync(userInitiated: true);
+            outcome = await LicenseMaintenanceAsync(force: true);
         }
         finally
         {
@@ -34,11 +34,11 @@ public partial class MainWindow : Window
 
         var message = outcome switch
         {
-            LicenseRefreshOutcome.Updated => "Your license was updated with the latest details from JalbeTra.",
-            LicenseRefreshOutcome.AlreadyCurrent => "Your license is up to date.",
-            LicenseRefreshOutcome.NoLicenseActivated => "There is no license on this computer to refresh. Use Manage License to activate one.",
+            LicenseRefreshOutcome.Refreshed => "Your license was updated with the latest details from JalbeTra.",
+            LicenseRefreshOutcome.Unchanged => "Your license is up to date.",
+            LicenseRefreshOutcome.NotDue => "There is no license on this computer to refresh. Use Manage License to activate one.",
             LicenseRefreshOutcome.Revoked => "This license has been revoked. Contact JalbeTra support if you think this is a mistake.",
-            LicenseRefreshOutcome.NotIssued => "The licensing server did not accept the refresh: the license may have ended or been revoked. Contact support if you think this is a mistake.",
+            LicenseRefreshOutcome.Rejected => "The licensing server did not accept the refresh: the license may have ended or been revoked. Contact support if you think this is a mistake.",
             LicenseRefreshOutcome.NetworkError => "Could not reach the licensing server. Check your internet connection and try again.",
             _ => "The licensing server returned an unexpected response. Please try again later.",
         };
@@ -132,12 +132,12 @@ public partial class MainWindow : Window
 
     private static string DescribeLicenseProblem(LicenseValidationResult result) => result switch
     {
-        LicenseValidationResult.NoLicenseActivated => "no license is activated on this computer",
+        LicenseValidationResult.NoLicense => "no license is activated on this computer",
         LicenseValidationResult.Expired => "your license has expired",
         LicenseValidationResult.Revoked => "your license has been revoked",
-        LicenseValidationResult.FingerprintMismatch => "the saved license belongs to a different computer",
-        LicenseValidationResult.WrongAppVersion => "your license doesn't cover this version of LabelEngine",
-        LicenseValidationResult.WrongProduct => "the saved license isn't for LabelEngine",
+        LicenseValidationResult.InstallationMismatch => "the saved license belongs to a different computer",
+        LicenseValidationResult.VersionNotEntitled => "your license doesn't cover this version of LabelEngine",
+        LicenseValidationResult.ProductMismatch => "the saved license isn't for LabelEngine",
         _ => "the saved license couldn't be verified",
     };
 
@@ -189,24 +189,27 @@ public partial class MainWindow : Window
             ApplyServiceExclusivity();
 
             // Service just picked up responsibility (either pipeline) -> stop app watchers.
-            if (csvRunning && _watcher != null)
+            if (csvRunning && _automationService != null)
             {
-                DisposeWatcher();
+                StopAutomation();
                 JalbeTra.LabelEngine.App.Automation.AutomationLogService.Info("Automation Service detected (CSV watcher enabled); stopped in-app watcher to avoid duplicate handling.");
             }
-            if (apiRunning && _apiListener != null)
+            if (apiRunning && _apiListener?.IsRunning == true)
             {
                 await StopApiListenerAsync();
                 JalbeTra.LabelEngine.App.Automation.AutomationLogService.Info("Automation Service detected (API listener enabled); stopped in-app listener to avoid duplicate handling.");
             }
 
-            // Service dropped responsibility for an enabled pipeline -> take over again.
-            if (!csvRunning && _automationSettings?.Enabled == true && _watcher == null)
+            // Service dropped responsibility for an enabled pipeline -> take over again. Only with
+            // an enabled job: without one StartAutomationIfEnabled would show its message box on
+            // every tick.
+            if (!csvRunning && _automationSettings?.Enabled == true && _automationService == null
+                && _automationSettings.WatchJobs.Any(x => x.Enabled))
             {
-                StartAutomationWatcher();
+                StartAutomationIfEnabled();
                 JalbeTra.LabelEngine.App.Automation.AutomationLogService.Info("Automation Service not detected; resumed in-app CSV watcher.");
             }
-            if (!apiRunning && _automationSettings?.Enabled == true && _automationSettings.ApiListener?.Enabled == true && _apiListener == null)
+            if (!apiRunning && _automationSettings?.Enabled == true && _automationSettings.ApiListener?.Enabled == true && _apiListener?.IsRunning != true)
             {
                 await StartApiListenerIfEnabledAsync();
                 JalbeTra.LabelEngine.App.Automation.AutomationLogService.Info("Automation Service not detected; resumed in-app API listener.");
@@ -424,7 +427,7 @@ public partial class MainWindow : Window
                     target,
                     calibration?.OffsetXIn ?? 0.0,
                     calibration?.OffsetYIn ?? 0.0,
-                    printDirect: false,
+                    showDiagnostics: false,
                     _pageSetup);
             }
         }

@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using CsvHelper;
 using CsvHelper.Configuration;
 using JalbeTra.LabelEngine.App;
-using JalbeTra.LabelEngine.Automation;
 using JalbeTra.LabelEngine.Barcodes;
 using JalbeTra.LabelEngine.Core;
 using JalbeTra.LabelEngine.Import;
@@ -399,8 +398,8 @@ namespace LabelEngine
             return chip.Source switch
             {
                 DesignerSidebarChipSource.CsvHeader => new SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 45, 48)),
-                DesignerSidebarChipSource.DataField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(42, 52, 64)),
-                DesignerSidebarChipSource.AutomationMap => new SolidColorBrush(System.Windows.Media.Color.FromRgb(54, 47, 62)),
+                DesignerSidebarChipSource.UserDataField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(42, 52, 64)),
+                DesignerSidebarChipSource.AutomationMappedField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(54, 47, 62)),
                 DesignerSidebarChipSource.CustomField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(52, 48, 38)),
                 DesignerSidebarChipSource.QrDefinition => new SolidColorBrush(System.Windows.Media.Color.FromRgb(60, 45, 88)),
                 _ => new SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 45, 48))
@@ -412,8 +411,8 @@ namespace LabelEngine
             return chip.Source switch
             {
                 DesignerSidebarChipSource.CsvHeader => new SolidColorBrush(System.Windows.Media.Color.FromRgb(90, 90, 95)),
-                DesignerSidebarChipSource.DataField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(85, 115, 145)),
-                DesignerSidebarChipSource.AutomationMap => new SolidColorBrush(System.Windows.Media.Color.FromRgb(115, 90, 140)),
+                DesignerSidebarChipSource.UserDataField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(85, 115, 145)),
+                DesignerSidebarChipSource.AutomationMappedField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(115, 90, 140)),
                 DesignerSidebarChipSource.CustomField => new SolidColorBrush(System.Windows.Media.Color.FromRgb(125, 110, 75)),
                 DesignerSidebarChipSource.QrDefinition => new SolidColorBrush(System.Windows.Media.Color.FromRgb(130, 105, 180)),
                 _ => new SolidColorBrush(System.Windows.Media.Color.FromRgb(90, 90, 95))
@@ -424,9 +423,8 @@ namespace LabelEngine
         {
             return chip.ChipType switch
             {
-                DesignerSidebarChipType.Qr => "QR",
-                DesignerSidebarChipType.QrValue => "ƒ",
-                DesignerSidebarChipType.Automation => "↕",
+                DesignerSidebarChipType.QrElement => "QR",
+                DesignerSidebarChipType.CustomField => "ƒ",
                 DesignerSidebarChipType.DataField => "↕",
                 _ => "↕"
             };
@@ -437,8 +435,8 @@ namespace LabelEngine
             return chip.Source switch
             {
                 DesignerSidebarChipSource.CsvHeader => "CSV",
-                DesignerSidebarChipSource.DataField => "DATA",
-                DesignerSidebarChipSource.AutomationMap => "AUTO",
+                DesignerSidebarChipSource.UserDataField => "DATA",
+                DesignerSidebarChipSource.AutomationMappedField => "AUTO",
                 DesignerSidebarChipSource.CustomField => "GEN",
                 DesignerSidebarChipSource.QrDefinition => null,
                 _ => null
@@ -450,8 +448,8 @@ namespace LabelEngine
             var sourceName = chip.Source switch
             {
                 DesignerSidebarChipSource.CsvHeader => "CSV Header",
-                DesignerSidebarChipSource.DataField => "User Data Field",
-                DesignerSidebarChipSource.AutomationMap => "Automation-Mapped Field",
+                DesignerSidebarChipSource.UserDataField => "User Data Field",
+                DesignerSidebarChipSource.AutomationMappedField => "Automation-Mapped Field",
                 DesignerSidebarChipSource.CustomField => "Custom / Generated Field",
                 DesignerSidebarChipSource.QrDefinition => "QR Definition",
                 _ => "Field"
@@ -503,7 +501,7 @@ namespace LabelEngine
             switch (chip.Source)
             {
                 // DataField — edit and delete
-                case DesignerSidebarChipSource.DataField:
+                case DesignerSidebarChipSource.UserDataField:
                     menu.Items.Add(BuildMenuItem("Edit Data Field",
                         () => EditDataFieldChip(chip)));
 
@@ -518,7 +516,7 @@ namespace LabelEngine
                     break;
 
                 // AutomationMap — show notice + optional save-as-DataField only
-                case DesignerSidebarChipSource.AutomationMap:
+                case DesignerSidebarChipSource.AutomationMappedField:
                     menu.Items.Add(BuildDisabledMenuItem(
                         "Automation fields come from SQL/API step maps."));
 
@@ -554,8 +552,8 @@ namespace LabelEngine
             return source switch
             {
                 DesignerSidebarChipSource.CsvHeader => "CSV Header",
-                DesignerSidebarChipSource.DataField => "User Data Field",
-                DesignerSidebarChipSource.AutomationMap => "Automation Map",
+                DesignerSidebarChipSource.UserDataField => "User Data Field",
+                DesignerSidebarChipSource.AutomationMappedField => "Automation Map",
                 DesignerSidebarChipSource.CustomField => "Custom / Generated Field",
                 DesignerSidebarChipSource.QrDefinition => "QR Definition",
                 _ => "Unknown"

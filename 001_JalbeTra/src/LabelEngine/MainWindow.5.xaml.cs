@@ -201,8 +201,8 @@ namespace LabelEngine
             {
                 AddSidebarChipIfMissing(new DesignerSidebarChip
                 {
-                    ChipType      = DesignerSidebarChipType.Data,
-                    Source        = DesignerSidebarChipSource.Automation,
+                    ChipType      = DesignerSidebarChipType.DataField,
+                    Source        = DesignerSidebarChipSource.AutomationMappedField,
                     DisplayName   = pair.Key,
                     Key           = pair.Key,
                     SampleValue   = $"[{pair.Key}]",
@@ -221,10 +221,10 @@ namespace LabelEngine
 
             // The order of these calls sets the order of the groups in the sidebar. The CSV and QR
             // groups are shown without a caption.
-            AddChipGroup(null, DesignerSidebarChipType.Csv);
-            AddChipGroup("Data Fields", DesignerSidebarChipType.Data);
-            AddChipGroup("Custom Fields", DesignerSidebarChipType.Custom);
-            AddChipGroup(null, DesignerSidebarChipType.Qr);
+            AddChipGroup(null, DesignerSidebarChipType.CsvField);
+            AddChipGroup("Data Fields", DesignerSidebarChipType.DataField);
+            AddChipGroup("Custom Fields", DesignerSidebarChipType.CustomField);
+            AddChipGroup(null, DesignerSidebarChipType.QrElement);
 
             UpdateSelectedChipHighlight();
         }
@@ -463,8 +463,8 @@ namespace LabelEngine
         {
             var chip = new DesignerSidebarChip
             {
-                ChipType      = DesignerSidebarChipType.Csv,
-                Source        = DesignerSidebarChipSource.Csv,
+                ChipType      = DesignerSidebarChipType.CsvField,
+                Source        = DesignerSidebarChipSource.CsvHeader,
                 Key           = header,
                 DisplayName   = header,
                 SampleValue   = $"[{header}]",

@@ -1,12 +1,10 @@
 using CsvHelper;
 using CsvHelper.Configuration;
 using JalbeTra.LabelEngine.App;
-using JalbeTra.LabelEngine.App.ExternalData;
 using JalbeTra.LabelEngine.App.Licensing;
 using JalbeTra.LabelEngine.App.Updates;
 using JalbeTra.LabelEngine.Barcodes;
 using JalbeTra.LabelEngine.Core;
-using JalbeTra.LabelEngine.Core.UI;
 using JalbeTra.LabelEngine.Import;
 using Microsoft.Win32;
 using System;
@@ -38,6 +36,7 @@ using FontFamily = System.Windows.Media.FontFamily;
 using Path = System.IO.Path;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using Point = System.Windows.Point;
+using TextElement = JalbeTra.LabelEngine.Core.TextElement;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace LabelEngine
@@ -114,7 +113,7 @@ namespace LabelEngine
 
         private void PlaceFirstCsvFieldForTour()
         {
-            var firstCsvField = _sidebarChips.FirstOrDefault(c => c.ChipType == DesignerSidebarChipType.CsvHeader);
+            var firstCsvField = _sidebarChips.FirstOrDefault(c => c.ChipType == DesignerSidebarChipType.CsvField);
             // Returns without placing anything if no CSV header chip exists, for example when the
             // sample load produced no headers.
             if (firstCsvField == null)
@@ -190,7 +189,7 @@ namespace LabelEngine
         {
             // QR chips are left out so that a QR payload cannot be built from another QR element.
             return _sidebarChips
-                .Where(c => c.ChipType != DesignerSidebarChipType.Qr)
+                .Where(c => c.ChipType != DesignerSidebarChipType.QrElement)
                 .ToList();
         }
 
@@ -238,7 +237,7 @@ namespace LabelEngine
             {
                 Id = Guid.NewGuid().ToString("N"),
                 DisplayName = "QR",
-                PayloadMode = QrPayloadMode.Parts,
+                PayloadMode = QrPayloadMode.Gs1ElementString,
                 PayloadParts = []
             };
 
@@ -480,10 +479,10 @@ namespace LabelEngine
                 }
                 else if (obj is QrElement qr)
                 {
-                    // A definition with Linear128 symbology is shown as a barcode with its own
+                    // A definition with Code128 symbology is shown as a barcode with its own
                     // height. Any other symbology, or a definition that cannot be resolved, is
                     // treated as a square QR whose height equals SizeIn.
-                    var isBarcode = ResolveSidebarQrDefinition(qr.DefinitionId) is { Symbology: BarcodeSymbology.Linear128 };
+                    var isBarcode = ResolveSidebarQrDefinition(qr.DefinitionId) is { Symbology: BarcodeSymbology.Code128 };
                     SelectedElementTypeText.Text = isBarcode ? "Barcode" : "QR";
                     PropXTextBox.Text = qr.XIn.ToString("0.###");
                     PropYTextBox.Text = qr.YIn.ToString("0.###");
@@ -576,7 +575,7 @@ namespace LabelEngine
                     qr.SizeIn = Math.Max(0.1, width);
                     // Height is written back only for barcodes. For a QR element the height box
                     // mirrors the width, and what is typed there is ignored.
-                    if (ResolveSidebarQrDefinition(qr.DefinitionId) is { Symbology: BarcodeSymbology.Linear128 })
+                    if (ResolveSidebarQrDefinition(qr.DefinitionId) is { Symbology: BarcodeSymbology.Code128 })
                     {
                         qr.HeightIn = Math.Max(0.05, height);
                     }

@@ -239,8 +239,8 @@ namespace LabelEngine
 
                 AddSidebarChipIfMissing(new DesignerSidebarChip
                 {
-                    ChipType = DesignerSidebarChipType.TextBinding,
-                    Source = DesignerSidebarChipSource.CsvColumn,
+                    ChipType = DesignerSidebarChipType.CsvField,
+                    Source = DesignerSidebarChipSource.CsvHeader,
                     DisplayName = header,
                     Key = header,
                     SampleValue = "[" + header + "]",
@@ -259,7 +259,7 @@ namespace LabelEngine
                 AddSidebarChipIfMissing(new DesignerSidebarChip
                 {
                     ChipType = DesignerSidebarChipType.DataField,
-                    Source = DesignerSidebarChipSource.DataField,
+                    Source = DesignerSidebarChipSource.UserDataField,
                     DisplayName = string.IsNullOrWhiteSpace(field.DisplayName) ? field.Key : field.DisplayName,
                     Key = field.Key,
                     SampleValue = field.SampleValue ?? "[" + field.Key + "]",
@@ -291,7 +291,7 @@ namespace LabelEngine
             {
                 AddSidebarChipIfMissing(new DesignerSidebarChip
                 {
-                    ChipType = DesignerSidebarChipType.QrDefinition,
+                    ChipType = DesignerSidebarChipType.QrElement,
                     Source = DesignerSidebarChipSource.QrDefinition,
                     DisplayName = definition.DisplayName,
                     Key = definition.Id,
@@ -524,16 +524,14 @@ namespace LabelEngine
                 CsvHeaderChipsPanel.Children.Clear();
                 SetDropZoneState(
                     "Saved CSV not found: " + Path.GetFileName(_currentCsvPath),
-                    isLoaded: false,
-                    isError: false);
+                    isValid: false);
             }
             else if (_currentCsvHeaders.Count > 0)
             {
                 ShowHeaderChips(_currentCsvHeaders);
                 SetDropZoneState(
                     "Using saved CSV headers. Original CSV file not loaded.",
-                    isLoaded: true,
-                    isError: false);
+                    isValid: true);
             }
             else
             {
@@ -618,7 +616,7 @@ namespace LabelEngine
                         : Guid.NewGuid().ToString("N"),
 
                     DisplayName = "Recovered QR",
-                    PayloadMode = QrPayloadMode.Simple,
+                    PayloadMode = QrPayloadMode.Gs1ElementString,
 
                     PayloadParts = new List<QrPayloadPart>
                     {
@@ -628,21 +626,21 @@ namespace LabelEngine
                             // named "PartNumber" and "Color", so they resolve only when the loaded
                             // CSV has headers with those names.
                             Prefix = "240",
-                            SourceType = QrValueSourceType.CsvColumn,
+                            SourceType = QrValueSourceType.CsvField,
                             SourceFieldKey = "PartNumber",
                             AppendGroupSeparator = true
                         },
                         new QrPayloadPart
                         {
                             Prefix = "90",
-                            SourceType = QrValueSourceType.CsvColumn,
+                            SourceType = QrValueSourceType.CsvField,
                             SourceFieldKey = "Color",
                             AppendGroupSeparator = true
                         },
                         new QrPayloadPart
                         {
                             Prefix = "250",
-                            SourceType = QrValueSourceType.PrintDate,
+                            SourceType = QrValueSourceType.DateTimeStamp,
                             DateTimeFormat = "yyyyMMddHHmmss",
                             AppendGroupSeparator = false
                         }

@@ -10,19 +10,19 @@ public partial class CustomFieldEditorWindow : Window
     {
         new CustomFieldTypeOption
         {
-            Value = CustomFieldType.Static,
+            Value = CustomFieldType.StaticText,
             Label = "Static Text",
             Description = "A fixed value you type below - the same on every label.",
         },
         new CustomFieldTypeOption
         {
-            Value = CustomFieldType.CurrentDate,
+            Value = CustomFieldType.PrintDate,
             Label = "Print Date",
             Description = "The calendar date this label was sent to the print spool (e.g. 09/16/26).",
         },
         new CustomFieldTypeOption
         {
-            Value = CustomFieldType.CurrentDateTime,
+            Value = CustomFieldType.PrintDateTime,
             Label = "Print Date & Time",
             Description = "The exact date and time this label was sent to the print spool (e.g. 09/16/26 17:42:31).",
         },
@@ -32,15 +32,15 @@ public partial class CustomFieldEditorWindow : Window
     // name, so the combo does not relabel it and saving keeps its type.
     private static readonly Dictionary<CustomFieldType, CustomFieldTypeOption> LegacyTypes = new()
     {
-        [CustomFieldType.CurrentDateTimeLegacy] = new CustomFieldTypeOption
+        [CustomFieldType.CurrentDateTime] = new CustomFieldTypeOption
         {
-            Value = CustomFieldType.CurrentDateTimeLegacy,
+            Value = CustomFieldType.CurrentDateTime,
             Label = "Current Date & Time (legacy)",
             Description = "Deprecated: the date/time this field happens to be evaluated, not when the label is printed - this can run well before the actual print. Switch to \"Print Date & Time\" instead.",
         },
-        [CustomFieldType.CurrentDateLegacy] = new CustomFieldTypeOption
+        [CustomFieldType.CurrentDate] = new CustomFieldTypeOption
         {
-            Value = CustomFieldType.CurrentDateLegacy,
+            Value = CustomFieldType.CurrentDate,
             Label = "Current Date (legacy)",
             Description = "Deprecated: the date this field happens to be evaluated, not when the label is printed - this can run well before the actual print. Switch to \"Print Date\" instead.",
         },
@@ -97,13 +97,13 @@ public partial class CustomFieldEditorWindow : Window
     private void RefreshFieldVisibility()
     {
         // With nothing selected the field is treated as Static.
-        var selected = (TypeComboBox.SelectedItem as CustomFieldTypeOption)?.Value ?? CustomFieldType.Static;
-        var isStatic = selected == CustomFieldType.Static;
+        var selected = (TypeComboBox.SelectedItem as CustomFieldTypeOption)?.Value ?? CustomFieldType.StaticText;
+        var isStatic = selected == CustomFieldType.StaticText;
 
         // Any date type - the current ones plus the two
         // still-displayable legacy ones - takes a display format.
-        var isDate = selected is CustomFieldType.CurrentDateTime or CustomFieldType.CurrentDate
-            or CustomFieldType.CurrentDateTimeLegacy or CustomFieldType.CurrentDateLegacy;
+        var isDate = selected is CustomFieldType.PrintDateTime or CustomFieldType.PrintDate
+            or CustomFieldType.CurrentDateTime or CustomFieldType.CurrentDate;
 
         DefaultValueTextBox.IsEnabled = isStatic;
         DateTimeFormatTextBox.IsEnabled = isDate;
@@ -116,7 +116,7 @@ public partial class CustomFieldEditorWindow : Window
         {
             // Only the date-only types get the short format; every other date type gets date and
             // time, e.g. "MM/dd/yy HH:mm:ss".
-            DateTimeFormatTextBox.Text = selected is CustomFieldType.CurrentDate or CustomFieldType.CurrentDateLegacy
+            DateTimeFormatTextBox.Text = selected is CustomFieldType.PrintDate or CustomFieldType.CurrentDate
                 ? "MM/dd/yy"
                 : "MM/dd/yy HH:mm:ss";
         }
@@ -131,7 +131,7 @@ public partial class CustomFieldEditorWindow : Window
             return;
         }
 
-        var type = (TypeComboBox.SelectedItem as CustomFieldTypeOption)?.Value ?? CustomFieldType.Static;
+        var type = (TypeComboBox.SelectedItem as CustomFieldTypeOption)?.Value ?? CustomFieldType.StaticText;
         WorkingCopy.Name = name;
         WorkingCopy.FieldType = type;
         // Whitespace-only text is stored as null rather than an empty string. The default value

@@ -532,8 +532,8 @@ namespace JalbeTra.LabelEngine.App
                         double newH;
 
                         // Keep the normal square behavior for QR codes.
-                        // Allow non-square resizing for PDF417.
-                        if (ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Pdf417)
+                        // Allow non-square resizing for Code 128 barcodes.
+                        if (ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128)
                         {
                             newW = Math.Max(24, _selected.Width + dx);
                             newH = Math.Max(12, _selected.Height + dy);
@@ -560,9 +560,9 @@ namespace JalbeTra.LabelEngine.App
                         // Recalculate actual clamped pixel size after inch snapping
                         newW = qe.SizeIn * DipsPerInch;
 
-                        if (ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Pdf417)
+                        if (ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128)
                         {
-                            // Only PDF417 keeps its own height. Other symbologies stay square at
+                            // Only Code 128 keeps its own height. Other symbologies stay square at
                             // the snapped width.
                             qe.HeightIn = SnapToIncrement(newH / DipsPerInch);
                             newH = qe.HeightIn * DipsPerInch;
@@ -621,20 +621,20 @@ namespace JalbeTra.LabelEngine.App
             double yIn = pos.Y / DipsPerInch;
             switch (chip.ChipType)
             {
-                case DesignerSidebarChipType.Field:
-                case DesignerSidebarChipType.Percent:
+                case DesignerSidebarChipType.CsvField:
+                case DesignerSidebarChipType.DataField:
                     AddDroppedTextElement(chip, xIn, yIn);
-                    // Field and percent chips add a sample value for their key to the preview row
+                    // CSV and data field chips add a sample value for their key to the preview row
                     // only if the row has none. An existing value is never overwritten.
                     if (!_row.Fields.ContainsKey(chip.Key)) _row.Fields[chip.Key] = chip.SampleValue ?? chip.DisplayName;
                     break;
 
-                case DesignerSidebarChipType.Static:
+                case DesignerSidebarChipType.CustomField:
                     AddDroppedTextElement(chip, xIn, yIn);
                     break;
-                case DesignerSidebarChipType.Qr2d:
+                case DesignerSidebarChipType.QrElement:
                 {
-                    bool isPdf417 = ResolveQrDefinition?.Invoke(chip.Key)?.Symbology == BarcodeSymbology.Pdf417;
+                    bool isBarcode = ResolveQrDefinition?.Invoke(chip.Key)?.Symbology == BarcodeSymbology.Code128;
 
                     var element = new QrElement
                     {
@@ -648,7 +648,7 @@ namespace JalbeTra.LabelEngine.App
                         element.XIn,
                         element.YIn,
                         element.SizeIn,
-                        isPdf417 ? element.HeightIn : element.SizeIn);
+                        isBarcode ? element.HeightIn : element.SizeIn);
 
                     element.XIn = clamped.x;
                     element.YIn = clamped.y;
@@ -746,6 +746,18 @@ namespace JalbeTra.LabelEngine.App
             // The new visual is inserted at index 0 so it stays below the thumb and is still found
             // first.
             grid.Children.Insert(0, updatedVisual);
+        }
+
+        /// <summary>
+        /// The nearest visual ancestor of type T, starting at <paramref name="current"/> itself.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+        {
+            while (current != null && current is not T)
+            {
+                current = VisualTreeHelper.GetParent(current);
+            }
+            return current as T;
         }
 
         private static double Clamp(double value, double min, double max)

@@ -43,7 +43,7 @@ public partial class LicenseActivationWindow : Window
         LicenseActivationResult result = await global::LabelEngine.App.Licensing.ActivateAsync(key, true);
         SetBusy(false);
 
-        if (result.Outcome == LicenseActivationOutcome.Activated)
+        if (result.Outcome == LicenseActivationOutcome.Success)
         {
             DialogResult = true;
             Close();

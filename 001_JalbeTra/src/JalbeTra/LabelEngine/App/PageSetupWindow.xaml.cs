@@ -108,11 +108,11 @@ public partial class PageSetupWindow : Window
         // switch to Custom and type an arbitrary size afterward).
         if (PresetComboBox.SelectedItem is SheetSizePreset preset)
         {
-            // Presets other than UsLetter and A4, Custom among them, leave the current width and
+            // Presets other than Letter and A4, Custom among them, leave the current width and
             // height text as it is.
             switch (preset)
             {
-                case SheetSizePreset.UsLetter:
+                case SheetSizePreset.Letter:
                     PageWidthTextBox.Text = FormatIn(8.5);
                     PageHeightTextBox.Text = FormatIn(11);
                     break;
@@ -323,8 +323,8 @@ public partial class PageSetupWindow : Window
         // When sheet printing is off, only the flag and preset are stored; the grid fields keep
         // the values copied from the source.
         WorkingCopy.SheetPrint = SheetPrintCheckBox.IsChecked == true;
-        // A null selection falls back to UsLetter.
-        WorkingCopy.SizePreset = PresetComboBox.SelectedItem is SheetSizePreset preset ? preset : SheetSizePreset.UsLetter;
+        // A null selection falls back to Letter.
+        WorkingCopy.SizePreset = PresetComboBox.SelectedItem is SheetSizePreset preset ? preset : SheetSizePreset.Letter;
         DialogResult = true;
         Close();
     }

@@ -67,9 +67,9 @@ namespace JalbeTra.LabelEngine.App
         
         private static readonly SourceTypeOption[] SourceTypeOptions =
         [
-            new SourceTypeOption { Value = QrValueSourceType.Field, Label = "Field" },
+            new SourceTypeOption { Value = QrValueSourceType.CsvField, Label = "Field" },
             new SourceTypeOption { Value = QrValueSourceType.Constant, Label = "Constant" },
-            new SourceTypeOption { Value = QrValueSourceType.DateTime, Label = "Date/Time" }
+            new SourceTypeOption { Value = QrValueSourceType.DateTimeStamp, Label = "Date/Time" }
         ];
 
         private sealed class SourceTypeOption
@@ -78,11 +78,11 @@ namespace JalbeTra.LabelEngine.App
             public required string Label { get; init; }
         }
 
-        private QrPayloadMode CurrentMode => (QrPayloadMode?)QrTypeComboBox.SelectedItem ?? QrPayloadMode.Gs1Ai;
+        private QrPayloadMode CurrentMode => (QrPayloadMode?)QrTypeComboBox.SelectedItem ?? QrPayloadMode.Gs1ElementString;
 
         private void UpdateModeVisibility()
         {
-            bool isGs1 = CurrentMode == QrPayloadMode.Gs1Ai;
+            bool isGs1 = CurrentMode == QrPayloadMode.Gs1ElementString;
             Gs1RowsSection.Visibility = isGs1 ? Visibility.Visible : Visibility.Collapsed;
             PlainTextSection.Visibility = isGs1 ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -151,8 +151,8 @@ namespace JalbeTra.LabelEngine.App
                 string valueToken = part.SourceType switch
                 {
                     QrValueSourceType.Constant => part.ConstantValue ?? "",
-                    QrValueSourceType.DateTime => "[DateTime]",
-                    QrValueSourceType.Field => $"[{ResolveFieldDisplayName(part.SourceFieldKey)}]",
+                    QrValueSourceType.DateTimeStamp => "[DateTime]",
+                    QrValueSourceType.CsvField => $"[{ResolveFieldDisplayName(part.SourceFieldKey)}]",
                     _ => ""
                 };
 
@@ -288,7 +288,7 @@ namespace JalbeTra.LabelEngine.App
         {
             switch (part.SourceType)
             {
-                case QrValueSourceType.Field:
+                case QrValueSourceType.CsvField:
                     ComboBox fieldCombo = new()
                     {
                         ItemsSource = _availableFields,
@@ -312,7 +312,7 @@ namespace JalbeTra.LabelEngine.App
                         RefreshQrPreview();
                     };
                     return constantBox;
-                case QrValueSourceType.DateTime:
+                case QrValueSourceType.DateTimeStamp:
                     TextBox dateFormatBox = new()
                     {
                         Text = string.IsNullOrWhiteSpace(part.DateTimeFormat) ? "yyyyMMddHHmmss" : part.DateTimeFormat
@@ -337,7 +337,7 @@ namespace JalbeTra.LabelEngine.App
             WorkingCopy.DisplayName = string.IsNullOrWhiteSpace(DisplayNameTextBox.Text) ? WorkingCopy.DisplayName : DisplayNameTextBox.Text.Trim();
             WorkingCopy.Symbology = (BarcodeSymbology?)SymbologyComboBox.SelectedItem ?? default;
             WorkingCopy.PlainTextTemplate = PlainTextTemplateBox.Text ?? "";
-            WorkingCopy.PayloadMode = (QrPayloadMode?)QrTypeComboBox.SelectedItem ?? QrPayloadMode.Gs1Ai;
+            WorkingCopy.PayloadMode = (QrPayloadMode?)QrTypeComboBox.SelectedItem ?? QrPayloadMode.Gs1ElementString;
             WorkingCopy.PayloadParts = [.. _parts.Select(p => new QrPayloadPart
             {
                 Id = p.Id,

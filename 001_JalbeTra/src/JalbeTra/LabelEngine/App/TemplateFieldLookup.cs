@@ -58,7 +58,7 @@ public static class TemplateFieldLookup
 			// Sku becomes "[Sku]".
 			AddIfMissing(chips, new DesignerSidebarChip
 			{
-				ChipType = DesignerSidebarChipType.CsvToken,
+				ChipType = DesignerSidebarChipType.CsvField,
 				Source = DesignerSidebarChipSource.CsvHeader,
 				DisplayName = header,
 				Key = header,
@@ -76,8 +76,8 @@ public static class TemplateFieldLookup
 
 			AddIfMissing(chips, new DesignerSidebarChip
 			{
-				ChipType = DesignerSidebarChipType.TextToken,
-				Source = DesignerSidebarChipSource.DataField,
+				ChipType = DesignerSidebarChipType.DataField,
+				Source = DesignerSidebarChipSource.UserDataField,
 				DisplayName = string.IsNullOrWhiteSpace(field.DisplayName) ? field.Key : field.DisplayName,
 				Key = field.Key,
 				SampleValue = field.SampleValue ?? $"[{field.Key}]",
@@ -91,7 +91,7 @@ public static class TemplateFieldLookup
 			// two fields with the same name still produce two chips.
 			AddIfMissing(chips, new DesignerSidebarChip
 			{
-				ChipType = DesignerSidebarChipType.CustomFieldToken,
+				ChipType = DesignerSidebarChipType.CustomField,
 				Source = DesignerSidebarChipSource.CustomField,
 				DisplayName = customField.Name,
 				Key = customField.Id,
@@ -136,8 +136,8 @@ public static class TemplateFieldLookup
 
 		return seen.Select(pair => new DesignerSidebarChip
 		{
-			ChipType = DesignerSidebarChipType.TextToken,
-			Source = DesignerSidebarChipSource.AutomationVariable,
+			ChipType = DesignerSidebarChipType.DataField,
+			Source = DesignerSidebarChipSource.AutomationMappedField,
 			DisplayName = pair.Key,
 			Key = pair.Key,
 			SampleValue = $"[{pair.Key}]",
@@ -157,7 +157,7 @@ public static class TemplateFieldLookup
 		{
 			// Deduplication matches on type and key together, so a mapped variable whose key
 			// equals a CSV header (a different chip type) is still added, while one matching a
-			// data field (also TextToken) is dropped.
+			// data field (also DataField) is dropped.
 			AddIfMissing(chips, mapped);
 		}
 
