@@ -209,9 +209,13 @@ public partial class MainWindow : Window
                 StartAutomationIfEnabled();
                 JalbeTra.LabelEngine.App.Automation.AutomationLogService.Info("Automation Service not detected; resumed in-app CSV watcher.");
             }
-            if (!apiRunning && _automationSettings?.Enabled == true && _automationSettings.ApiListener?.Enabled == true && _apiListener?.IsRunning != true)
+            if (apiRunning) _apiTakeoverFailed = false;
+            if (!apiRunning && _automationSettings?.Enabled == true && _automationSettings.ApiListener?.Enabled == true && _apiListener?.IsRunning != true
+                && !_apiTakeoverFailed)
             {
+                _apiTakeoverFailed = true;
                 await StartApiListenerIfEnabledAsync();
+                _apiTakeoverFailed = false;
                 JalbeTra.LabelEngine.App.Automation.AutomationLogService.Info("Automation Service not detected; resumed in-app API listener.");
             }
         };
@@ -450,6 +454,8 @@ public partial class MainWindow : Window
             }
 
             var rowsToExport = BuildRowsForPrint();
+            // CSV rows are read as they stand; the custom fields are filled as Print fills them.
+            ApplyCustomFieldsToRows(rowsToExport);
             if (rowsToExport.Count == 0)
             {
                 MessageBox.Show("No rows to export.");

@@ -350,10 +350,12 @@ namespace LabelEngine
             {
                 foreach (var qr in template.QrCodes)
                 {
-                    // QR elements use SizeIn for both axes here, even for a barcode whose HeightIn
-                    // differs from its width.
+                    // A Code 128 is HeightIn tall, as drawn; other symbols are SizeIn square.
+                    var heightIn = ResolveSidebarQrDefinition(qr.DefinitionId) is { Symbology: BarcodeSymbology.Code128 }
+                        ? qr.HeightIn
+                        : qr.SizeIn;
                     qr.XIn = Math.Max(0, Math.Min(qr.XIn, template.WidthIn - qr.SizeIn));
-                    qr.YIn = Math.Max(0, Math.Min(qr.YIn, template.HeightIn - qr.SizeIn));
+                    qr.YIn = Math.Max(0, Math.Min(qr.YIn, template.HeightIn - heightIn));
                 }
             }
         }

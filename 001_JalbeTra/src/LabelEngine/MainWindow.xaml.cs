@@ -44,6 +44,9 @@ namespace LabelEngine
         private LiveAutomationLogWindow _liveAutomationLogWindow;
         private AutomationServiceWindow _automationServiceWindow;
         private EmbeddedPrintApiService _apiListener;
+        // Set while an in-app listener takeover has failed, so the service-watch tick reports the
+        // failure once; cleared when the service runs the API again.
+        private bool _apiTakeoverFailed;
 
         private bool _suppressUndoCapture;
         private const int MaxUndoHistory = 100;

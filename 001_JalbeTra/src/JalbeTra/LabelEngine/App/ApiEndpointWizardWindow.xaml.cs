@@ -30,13 +30,15 @@ namespace JalbeTra.LabelEngine.App
                 RequireApiKey = source.RequireApiKey,
                 BindMode = source.BindMode,
                 MaxRequestBodyKb = source.MaxRequestBodyKb,
+                PublicUrl = source.PublicUrl,
+                RequireForwardedHttps = source.RequireForwardedHttps,
                 AllowedIpAddresses = source.AllowedIpAddresses?.ToList() ?? new List<string>()
             };
 
             LoadToUi();
-            // This call returns at once because the window is not yet loaded, so the derived text
-            // and checklist stay empty until a setting changes.
-            RefreshDerivedUi();
+            // RefreshDerivedUi skips calls before the window is loaded, so the derived text and
+            // checklist are first filled once it is.
+            Loaded += (_, _) => RefreshDerivedUi();
         }
 
         private void LoadToUi()

@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.ServiceProcess;
-using System.Text.Json;
-using JalbeTra.LabelEngine.Core;
 
 namespace JalbeTra.LabelEngine.App
 {
@@ -31,30 +28,9 @@ namespace JalbeTra.LabelEngine.App
         public static bool CsvIsRunning() => IsRunning();
 
         /// <summary>
-        /// The running service starts its API listener only when the shared automation settings
-        /// enable both automation and the listener; a missing or unreadable file gives it defaults,
-        /// which enable neither.
+        /// The running service starts its API listener from the same automation settings that the
+        /// caller has already checked, so a running service is taken to handle the API.
         /// </summary>
-        public static bool ApiIsRunning()
-        {
-            if (!IsRunning())
-                return false;
-
-            try
-            {
-                var path = Path.Combine(AppPaths.SettingsDirectory, "automation-settings.json");
-                if (!File.Exists(path))
-                    return false;
-
-                var settings = JsonSerializer.Deserialize<AutomationSettings>(
-                    File.ReadAllText(path),
-                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                return settings is { Enabled: true, ApiListener.Enabled: true };
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
+        public static bool ApiIsRunning() => IsRunning();
     }
 }

@@ -417,7 +417,7 @@ namespace JalbeTra.LabelEngine.App
                         nextXIn,
                         nextYIn,
                         qe.SizeIn,
-                        qe.SizeIn);
+                        ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128 ? qe.HeightIn : qe.SizeIn);
 
                     qe.XIn = clamped.x;
                     qe.YIn = clamped.y;
@@ -471,7 +471,7 @@ namespace JalbeTra.LabelEngine.App
                         xIn,
                         yIn,
                         qe.SizeIn,
-                        qe.SizeIn);
+                        ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128 ? qe.HeightIn : qe.SizeIn);
 
                     qe.XIn = clamped.x;
                     qe.YIn = clamped.y;
