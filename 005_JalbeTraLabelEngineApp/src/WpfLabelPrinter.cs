@@ -233,7 +233,12 @@ namespace JalbeTra.LabelEngine.App
                 throw new InvalidOperationException("No printer selected.");
 
             var server = new LocalPrintServer();
-            var queues = server.GetPrintQueues();
+            // Local and connected network queues, as the print dialog offers both.
+            var queues = server.GetPrintQueues(new[]
+            {
+                EnumeratedPrintQueueTypes.Local,
+                EnumeratedPrintQueueTypes.Connections
+            });
 
             // Both the full name and the short queue name are accepted, case-insensitively; the
             // first match wins.

@@ -57,21 +57,20 @@ namespace JalbeTra.LabelEngine.App.Automation
 
                     var ordinal = TryGetOrdinal(reader, kvp.Value);
 
-                    // As with the HTTP map, a missing column fails only a Required step.
-                    if (ordinal < 0)
+                    // As with the HTTP map, a missing column or a NULL counts as not found: it
+                    // fails a Required step, and otherwise the field keeps its earlier value.
+                    if (ordinal < 0 || reader.IsDBNull(ordinal))
                     {
                         if (IsRequired(step))
                         {
                             throw new InvalidOperationException(
-                                $"SqlLookup step '{step.Name ?? step.Type}' could not find column '{kvp.Value}'.");
+                                $"SqlLookup step '{step.Name ?? step.Type}' could not find a value in column '{kvp.Value}'.");
                         }
 
                         continue;
                     }
 
-                    // A NULL column keeps the field's earlier value.
-                    if (!reader.IsDBNull(ordinal))
-                        row.Fields[kvp.Key] = Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture) ?? "";
+                    row.Fields[kvp.Key] = Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture) ?? "";
                 }
             }
         }

@@ -356,9 +356,9 @@ namespace JalbeTra.LabelEngine.App.Automation
         }
 
         /// <summary>
-        /// Supports only dotted property names, matched case-insensitively, with no array indexing;
-        /// "$.data.part.id" and "data.part.id" read the same value, and "$" alone returns the whole
-        /// root.
+        /// Supports dotted property names, matched case-insensitively, each optionally followed by
+        /// [index] into an array; "$.data.part.id" and "data.part.id" read the same value,
+        /// "value[0].PartNum" reads a list response, and "$" alone returns the whole root.
         /// </summary>
         private static string? TryReadJsonPath(JsonElement root, string path)
         {
@@ -381,14 +381,35 @@ namespace JalbeTra.LabelEngine.App.Automation
 
             foreach (var part in parts)
             {
-                // A path segment that reaches an array or a scalar ends the lookup as not found.
-                if (current.ValueKind != JsonValueKind.Object)
-                    return null;
+                var bracket = part.IndexOf('[');
+                var name = bracket < 0 ? part : part[..bracket];
 
-                if (!TryGetPropertyIgnoreCase(current, part, out var next))
-                    return null;
+                if (name.Length > 0)
+                {
+                    // A name that meets an array or a scalar ends the lookup as not found.
+                    if (current.ValueKind != JsonValueKind.Object)
+                        return null;
 
-                current = next;
+                    if (!TryGetPropertyIgnoreCase(current, name, out var next))
+                        return null;
+
+                    current = next;
+                }
+
+                // Each [index] steps into an array; a bad or out-of-range index is not found.
+                while (bracket >= 0)
+                {
+                    var close = part.IndexOf(']', bracket);
+                    if (close < 0
+                        || !int.TryParse(part[(bracket + 1)..close], out var index)
+                        || current.ValueKind != JsonValueKind.Array
+                        || index < 0
+                        || index >= current.GetArrayLength())
+                        return null;
+
+                    current = current[index];
+                    bracket = part.IndexOf('[', close);
+                }
             }
 
             return JsonElementToString(current);

@@ -220,6 +220,11 @@ namespace JalbeTra.LabelEngine.App.Rendering
             // sharpness depends on the scaling settings below.
             var payload = _qrPayloadBuilder.BuildQrPayloadBytes(definition, row);
 
+            // An empty payload (an empty cell, a field with no sample, no parts) cannot be
+            // encoded, so it is skipped like an unresolved definition.
+            if (payload.Length == 0)
+                return null;
+
             var png = _qrRenderer.RenderPng(payload, 12, 2, definition.Symbology);
 
             // Linear barcodes use the element's width x height; other symbols are a
