@@ -43,18 +43,20 @@ public sealed class AutomationStepRunnerTests
     public async Task HttpGetMapsTheJsonResponseIntoTheRow()
     {
         var (app, url) = await LocalServer.StartAsync(a => a.MapGet("/parts/{id}", (string id) =>
-            Results.Json(new { data = new { id, desc = "Widget", qty = 5 } })));
+            Results.Json(new { data = new { id, desc = "Widget", qty = 5 }, value = new[] { new { Bin = "A1" }, new { Bin = "B2" } } })));
         await using var _ = app;
         var row = Row("AB-1", "Red");
         var step = Step("HttpGet", ("Url", url + "/parts/{Part}"));
         step.Map["Id"] = "$.data.id";
         step.Map["Qty"] = "data.qty";
         step.Map["Color"] = "data.missing";
+        step.Map["Bin"] = "value[1].bin";
 
         await Run(step, row);
 
         Assert.Equal("AB-1", row.Get("Id"));
         Assert.Equal("5", row.Get("Qty"));
+        Assert.Equal("B2", row.Get("Bin"));
         // A path the response lacks leaves the field as it was on a step that is not Required.
         Assert.Equal("Red", row.Get("Color"));
     }

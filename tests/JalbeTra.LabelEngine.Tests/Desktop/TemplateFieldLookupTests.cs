@@ -4,10 +4,10 @@ using JalbeTra.LabelEngine.Core;
 
 namespace JalbeTra.LabelEngine.Tests.Desktop;
 
-public class TemplateFieldLookupTests
+public sealed class TemplateFieldLookupTests
 {
     [Fact]
-    public void A_template_and_the_automation_maps_give_chips_of_the_sidebar_and_canvas_kinds()
+    public void TemplateAndTheAutomationMapsGiveChipsOfTheSidebarAndCanvasKinds()
     {
         var path = Path.GetTempFileName();
         try
@@ -49,7 +49,7 @@ public class TemplateFieldLookupTests
     [Theory]
     [InlineData(null)]
     [InlineData("{ not json")]
-    public void A_missing_or_unreadable_template_gives_no_chips(string? json)
+    public void MissingOrUnreadableTemplateGivesNoChips(string? json)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
         if (json != null) File.WriteAllText(path, json);

@@ -3,10 +3,10 @@ using JalbeTra.LabelEngine.Import.BarTender;
 
 namespace JalbeTra.LabelEngine.Tests.Import;
 
-public class BtwImportPlannerTests
+public sealed class BtwImportPlannerTests
 {
     [Fact]
-    public void Import_Plan_Convert_gives_the_template_its_fields_and_code_definitions()
+    public void ImportPlanAndConvertGiveTheTemplateItsFieldsAndCodeDefinitions()
     {
         var plan = BtwImportPlanner.Plan(BtwImporter.Import(BtwSample.Build()));
         var result = BtwTemplateConverter.Convert(plan);
@@ -39,7 +39,7 @@ public class BtwImportPlannerTests
     }
 
     [Fact]
-    public void An_excluded_field_leaves_the_objects_that_print_it_not_imported()
+    public void ExcludedFieldLeavesTheObjectsThatPrintItNotImported()
     {
         var plan = BtwImportPlanner.Plan(BtwImporter.Import(BtwSample.Build()));
         plan.Fields.Single().Include = false;
@@ -55,7 +55,7 @@ public class BtwImportPlannerTests
     [Theory]
     [InlineData(true, 2.0, 0.6, true)]   // reaches the far edges of the sized objects
     [InlineData(false, 3.0, 2.0, false)] // the default size
-    public void Without_a_size_in_the_file_the_label_size_is_recovered_or_defaulted(bool sizedObject, double width, double height, bool recovered)
+    public void WithoutASizeInTheFileTheLabelSizeIsRecoveredOrDefaulted(bool sizedObject, double width, double height, bool recovered)
     {
         var source = new ImportedBtwTemplate { Metadata = new BtwDocumentMetadata { ArchiveVersion = 113002 }, PreviewPng = [] };
         source.Objects.Add(new ImportedBtwObject { Type = BtwImportedObjectType.Code128, XIn = 0.5, YIn = 0.1 });
@@ -67,7 +67,7 @@ public class BtwImportPlannerTests
     }
 
     [Fact]
-    public void Field_keys_are_seeded_from_the_BarTender_names_and_unique_ignoring_case()
+    public void FieldKeysAreSeededFromTheBarTenderNamesAndUniqueIgnoringCase()
     {
         var source = new ImportedBtwTemplate { Metadata = new BtwDocumentMetadata { ArchiveVersion = 113002 }, PreviewPng = [] };
         source.NamedDataSources.AddRange([new() { Name = "LotDataSource" }, new() { Name = "lot" }, new() { Name = "2D code" }]);

@@ -3,10 +3,10 @@ using JalbeTra.LabelEngine.Import.BarTender;
 
 namespace JalbeTra.LabelEngine.Tests.Import;
 
-public class BtwImporterTests
+public sealed class BtwImporterTests
 {
     [Fact]
-    public void Import_reads_metadata_text_with_font_and_barcode_with_field()
+    public void ImportReadsMetadataTextWithFontAndBarcodeWithField()
     {
         var imported = BtwImporter.Import(BtwSample.Build());
 
@@ -31,7 +31,7 @@ public class BtwImporterTests
     [Theory]
     [InlineData("%PDF-1.7 a PDF, not a label", "Not a BarTender document: no header terminator found.")]
     [InlineData("Label File\r\nDocument: ArchiveVersion=113002\r\n\u001A", "Not a BarTender document: missing 'Bar Tender Format File' header.")]
-    public void Import_rejects_bytes_that_are_not_a_BarTender_document(string content, string message)
+    public void ImportRejectsBytesThatAreNotABarTenderDocument(string content, string message)
     {
         var error = Assert.Throws<BtwFormatException>(() => BtwImporter.Import(Encoding.ASCII.GetBytes(content)));
         Assert.Equal(message, error.Message);

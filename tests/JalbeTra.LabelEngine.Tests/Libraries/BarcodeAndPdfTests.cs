@@ -6,10 +6,10 @@ using SixLabors.ImageSharp;
 
 namespace JalbeTra.LabelEngine.Tests.Libraries;
 
-public class BarcodeAndPdfTests
+public sealed class BarcodeAndPdfTests
 {
     [Fact]
-    public void RenderPng_QrIsSquareAndScalesWithModulesAndMargin()
+    public void QrPngIsSquareAndScalesWithModulesAndMargin()
     {
         var renderer = new ZxingQrCodeRenderer();
         var payload = Encoding.ASCII.GetBytes("HELLO");
@@ -23,7 +23,7 @@ public class BarcodeAndPdfTests
     }
 
     [Fact]
-    public void RenderPng_Code128IsWideWithItsFixedBarHeight()
+    public void Code128PngIsWideWithItsFixedBarHeight()
     {
         var renderer = new ZxingQrCodeRenderer();
         var payload = Encoding.ASCII.GetBytes("ABC-123");
@@ -38,7 +38,7 @@ public class BarcodeAndPdfTests
     }
 
     [Fact]
-    public void Render_GivesOnePagePerRowAndCopyAtTheLabelSize()
+    public void PdfHasOnePagePerRowAndCopyAtTheLabelSize()
     {
         var definition = new QrDefinition { PayloadMode = QrPayloadMode.PlainText, PlainTextTemplate = "{Part}" };
         var template = new Templates
@@ -63,7 +63,7 @@ public class BarcodeAndPdfTests
     }
 
     [Fact]
-    public void Render_WithNoRowsThrows()
+    public void PdfWithNoRowsThrows()
     {
         var template = new Templates { Id = "t", WidthIn = 2, HeightIn = 1, Text = new(), QrCodes = new() };
         var renderer = new PdfLabelRenderer(new ZxingQrCodeRenderer(), new QrPayloadBuilder(new SystemClock()), _ => null);

@@ -3,7 +3,7 @@ using JalbeTra.LabelEngine.Core;
 
 namespace JalbeTra.LabelEngine.Tests.Libraries;
 
-public class CoreTests
+public sealed class CoreTests
 {
     private static readonly IClock Clock = new FixedClock(new DateTime(2025, 1, 2, 3, 4, 5));
 
@@ -11,7 +11,7 @@ public class CoreTests
         new() { Fields = fields.ToDictionary(f => f.Key, f => f.Value) };
 
     [Fact]
-    public void Gs1ElementString_JoinsPrefixedPartsWithGroupSeparatorsWhereAsked()
+    public void Gs1ElementStringJoinsPrefixedPartsWithGroupSeparatorsWhereAsked()
     {
         var qr = new QrDefinition
         {
@@ -29,7 +29,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void PlainText_ResolvesFieldTokensAsUtf8AndUnknownTokensAsEmpty()
+    public void PlainTextResolvesFieldTokensAsUtf8AndUnknownTokensAsEmpty()
     {
         var qr = new QrDefinition { PayloadMode = QrPayloadMode.PlainText, PlainTextTemplate = "{ Name }-{Missing}é" };
 
@@ -44,7 +44,7 @@ public class CoreTests
     [InlineData(CustomFieldType.PrintDate, "yyyy-MM-dd", "2024-03-05T14:07:09", "2024-03-05")]
     [InlineData(CustomFieldType.PrintDate, null, null, "01/02/25")]
     [InlineData(CustomFieldType.CurrentDateTime, "HH:mm", "2024-03-05T14:07:09", "03:04")]
-    public void CustomFields_ResolveStaticTextOrTheRowsPrintTimeElseTheClock(
+    public void CustomFieldsResolveStaticTextOrTheRowsPrintTimeElseTheClock(
         CustomFieldType type, string? format, string? printStamp, string expected)
     {
         var field = new CustomField { FieldType = type, DefaultValue = "Hello", DateTimeFormat = format };
