@@ -417,7 +417,7 @@ namespace JalbeTra.LabelEngine.App
                         nextXIn,
                         nextYIn,
                         qe.SizeIn,
-                        ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128 ? qe.HeightIn : qe.SizeIn);
+                        DrawnHeightIn(qe));
 
                     qe.XIn = clamped.x;
                     qe.YIn = clamped.y;
@@ -471,7 +471,7 @@ namespace JalbeTra.LabelEngine.App
                         xIn,
                         yIn,
                         qe.SizeIn,
-                        ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128 ? qe.HeightIn : qe.SizeIn);
+                        DrawnHeightIn(qe));
 
                     qe.XIn = clamped.x;
                     qe.YIn = clamped.y;
@@ -778,6 +778,11 @@ namespace JalbeTra.LabelEngine.App
             // GridSpacingIn must be positive.
             return Math.Round(valueIn / GridSpacingIn) * GridSpacingIn;
         }
+        /// <summary>
+        /// The height the element is drawn at: HeightIn for a Code 128, SizeIn for a square symbol.
+        /// </summary>
+        private double DrawnHeightIn(QrElement qe) =>
+            ResolveQrDefinition?.Invoke(qe.DefinitionId)?.Symbology == BarcodeSymbology.Code128 ? qe.HeightIn : qe.SizeIn;
         private (double x, double y) ClampElementPositionInInches(
     double xIn,
     double yIn,
