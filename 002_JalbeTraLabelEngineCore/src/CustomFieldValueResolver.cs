@@ -20,7 +20,8 @@ public sealed class CustomFieldValueResolver
 
     /// <summary>
     /// Print-based types use the row's generated timestamp and fall back to the clock; Current
-    /// types always use the clock. Unknown types behave like StaticText.
+    /// types always use the clock. Unknown types behave like StaticText. Dates are formatted with
+    /// the invariant culture, so "/" and ":" print as written on any machine.
     /// </summary>
     public string Resolve(CustomField field, LabelRow row)
     {
@@ -46,12 +47,12 @@ public sealed class CustomFieldValueResolver
             CustomFieldType.CurrentDateTime =>
                 _clock.Now.ToString(string.IsNullOrWhiteSpace(field.DateTimeFormat)
                     ? DefaultDateTimeFormat
-                    : field.DateTimeFormat),
+                    : field.DateTimeFormat, CultureInfo.InvariantCulture),
 
             CustomFieldType.CurrentDate =>
                 _clock.Now.ToString(string.IsNullOrWhiteSpace(field.DateTimeFormat)
                     ? DefaultDateFormat
-                    : field.DateTimeFormat),
+                    : field.DateTimeFormat, CultureInfo.InvariantCulture),
 
             _ => field.DefaultValue ?? ""
         };
@@ -76,6 +77,6 @@ public sealed class CustomFieldValueResolver
 
         return parsed.ToString(string.IsNullOrWhiteSpace(format)
             ? defaultFormat
-            : format);
+            : format, CultureInfo.InvariantCulture);
     }
 }

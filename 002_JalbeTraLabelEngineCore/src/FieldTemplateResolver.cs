@@ -8,10 +8,10 @@ namespace JalbeTra.LabelEngine.Core;
 public static class FieldTemplateResolver
 {
     /// <summary>
-    /// Tokens cannot nest or contain "}"; an unmatched "{" is left as it is.
+    /// Tokens cannot nest or contain "{" or "}"; an unmatched "{" is left as it is.
     /// </summary>
     private static readonly Regex TokenRegex = new(
-        @"\{(?<name>[^}]+)\}",
+        @"\{(?<name>[^{}]+)\}",
         RegexOptions.Compiled);
 
     public static string Resolve(string? template, LabelRow row)

@@ -35,23 +35,29 @@ public sealed class PdfLabelRenderer
             foreach (var te in template.Text)
             {
                 var val = row.Get(te.FieldKey) ?? "";
-                var font = new XFont("Arial", te.MinFontSizePt);
+                var font = new XFont("Arial", te.TargetFontSizePt);
                 // DrawString treats the point as the text baseline, so adding the font size moves
                 // the text down to roughly start at YIn; without it, text would sit above its set
                 // position.
                 gfx.DrawString(val, font, XBrushes.Black, new XPoint(
                     Units.InchesToPoints(te.XIn),
-                    Units.InchesToPoints(te.YIn) + te.MinFontSizePt));
+                    Units.InchesToPoints(te.YIn) + te.TargetFontSizePt));
             }
 
             foreach (var qe in template.QrCodes)
             {
-                var def = _resolveQrDefinition(qe.DefinitionId);
-                // An unknown definition id silently drops that QR code, and the rest of the page
-                // still renders.
+                // A blank definition id means the element carries its own payload parts; an
+                // unknown id silently drops that QR code, and the rest of the page still renders.
+                var def = string.IsNullOrWhiteSpace(qe.DefinitionId)
+                    ? new QrDefinition { PayloadMode = qe.PayloadMode, PayloadParts = qe.PayloadParts }
+                    : _resolveQrDefinition(qe.DefinitionId);
                 if (def == null)
                     continue;
                 var payload = _gs1.BuildQrPayloadBytes(def, row);
+                // An empty payload (an empty cell, no parts) cannot be encoded, so it is skipped
+                // like an unknown definition, as on screen.
+                if (payload.Length == 0)
+                    continue;
 
                 var png = _qr.RenderPng(payload, 8, 2, def.Symbology);
 

@@ -16,10 +16,10 @@ internal static class BtwPngDecoder
 
     public static byte[,]? DecodeLuminance(byte[] png)
     {
-        // Malformed data surfaces as these exception types; they become null so a bad preview only
-        // loses measurement.
+        // Malformed or truncated data surfaces as these exception types; they become null so a bad
+        // preview only loses measurement.
         try { return Decode(png); }
-        catch (Exception ex) when (ex is InvalidDataException or IndexOutOfRangeException or ArgumentException or OverflowException)
+        catch (Exception ex) when (ex is InvalidDataException or EndOfStreamException or IndexOutOfRangeException or ArgumentException or OverflowException)
         { return null; }
     }
 

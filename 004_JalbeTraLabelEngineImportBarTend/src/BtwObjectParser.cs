@@ -70,7 +70,9 @@ public static class BtwObjectParser
             : record.ClassName?.StartsWith("Bc", StringComparison.Ordinal) == true
                 ? BtwImportedObjectType.Code128
                 : BtwImportedObjectType.Text;
-        ImportConfidence classConfidence = type == BtwImportedObjectType.Text ? ImportConfidence.Unknown : record.ClassConfidence;
+        ImportConfidence classConfidence = type == BtwImportedObjectType.Text && !ObjectClasses.ContainsKey(record.ClassName ?? "")
+            ? ImportConfidence.Unknown
+            : record.ClassConfidence;
 
         // Anchor bytes 0–8 are a 3×3 grid read row by row. Any other value falls back to top-left,
         // and position confidence becomes Unknown.

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 using JalbeTra.LabelEngine.Import.BarTender;
 
@@ -17,7 +18,8 @@ public sealed class BtwImporterTests
         Assert.Equal("ABC-123", Assert.Single(imported.NamedDataSources, s => s.Name == "PartNumber").SampleValue);
 
         var text = imported.Objects.Single(o => o.OriginalName == "Greeting");
-        Assert.Equal((BtwImportedObjectType.Text, BtwDataSourceKind.Embedded, "Hello world"), (text.Type, text.DataSourceKind, text.StaticText));
+        Assert.Equal((BtwImportedObjectType.Text, ImportConfidence.Exact, BtwDataSourceKind.Embedded, "Hello world"),
+            (text.Type, text.TypeConfidence, text.DataSourceKind, text.StaticText));
         Assert.Equal(("Arial", 10.0, true), (text.FontName, text.FontSizePt, text.Bold));
         Assert.Equal((0.5, 0.3, 1.5, 0.3, ImportConfidence.Exact), (text.XIn, text.YIn, text.WidthIn, text.HeightIn, text.SizeConfidence));
 
@@ -26,6 +28,20 @@ public sealed class BtwImporterTests
             (barcode.Type, barcode.DataSourceKind, barcode.SourceFieldName, barcode.SampleValue));
         // Without an exact size in the file, the barcode is measured in the preview.
         Assert.Equal((0.5, 1.2, 1.0, 0.4, ImportConfidence.Inferred), (barcode.XIn, barcode.YIn, barcode.WidthIn, barcode.HeightIn, barcode.SizeConfidence));
+    }
+
+    [Fact]
+    public void ImportOfAPreviewWithTooFewPixelRowsOnlyLosesTheMeasuredSizes()
+    {
+        var btw = BtwSample.Build();
+        // The preview's header claims 400 rows where its pixel data holds 200.
+        for (int at = 0, k; (k = btw.AsSpan(at).IndexOf("IHDR"u8)) >= 0; at += k + 4)
+            BinaryPrimitives.WriteInt32BigEndian(btw.AsSpan(at + k + 8), 400);
+
+        var imported = BtwImporter.Import(btw);
+
+        var barcode = imported.Objects.Single(o => o.OriginalName == "Barcode1");
+        Assert.Equal(ImportConfidence.Unknown, barcode.SizeConfidence);
     }
 
     [Theory]

@@ -1,7 +1,10 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using JalbeTra.LabelEngine.Barcodes;
 using JalbeTra.LabelEngine.Core;
 using JalbeTra.LabelEngine.Pdf;
+using PdfSharpCore.Pdf.Content;
+using PdfSharpCore.Pdf.IO;
 using SixLabors.ImageSharp;
 
 namespace JalbeTra.LabelEngine.Tests.Libraries;
@@ -60,6 +63,28 @@ public sealed class BarcodeAndPdfTests
         Assert.StartsWith("%PDF", pdf);
         Assert.Contains("/Count 3", pdf);
         Assert.Contains("/MediaBox [0 0 144 72]", pdf);
+    }
+
+    [Fact]
+    public void PdfDrawsTextAtItsTargetSizeAndAnInlineQrOnlyWhereItHasAPayload()
+    {
+        var template = new Templates
+        {
+            Id = "t", WidthIn = 2, HeightIn = 1,
+            Text = new() { new TextElement { FieldKey = "Part", TargetFontSizePt = 14 } },
+            // No definition id: the element's own parts make the payload.
+            QrCodes = new() { new QrElement { PayloadParts = new() { new QrPayloadPart { SourceType = QrValueSourceType.CsvField, SourceFieldKey = "Part" } } } }
+        };
+        var renderer = new PdfLabelRenderer(new ZxingQrCodeRenderer(), new QrPayloadBuilder(new SystemClock()), _ => null);
+        var rows = new[] { new LabelRow { Fields = new() { ["Part"] = "A1" } }, new LabelRow { Fields = new() { ["Part"] = "" } } };
+
+        var bytes = renderer.Render(template, rows);
+        var page = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Import).Pages[0];
+
+        // Two pages, and one image: the second row's empty cell leaves its page without a code.
+        Assert.Contains("/Count 2", Encoding.Latin1.GetString(bytes));
+        Assert.Single(Regex.Matches(Encoding.Latin1.GetString(bytes), "/Subtype /Image"));
+        Assert.Contains("/F0 14 Tf", Encoding.Latin1.GetString(ContentReader.ReadContent(page).ToContent()));
     }
 
     [Fact]
