@@ -27,6 +27,9 @@ namespace JalbeTra.LabelEngine.App
             bool showDiagnostics = false,
             PageSetup? pageSetup = null)
         {
+            // Each copy of a row is its own page (or sheet cell).
+            rows = ExpandCopies(rows).ToList();
+
             var queue = FindPrintQueue(printerName);
             var ticket = queue.DefaultPrintTicket;
 

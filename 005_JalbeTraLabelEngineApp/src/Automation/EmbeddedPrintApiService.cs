@@ -128,11 +128,19 @@ namespace JalbeTra.LabelEngine.App.Automation
                 }
             });
 
-            // _app is assigned before StartAsync, so if startup throws, IsRunning still reports
-            // true and a later StartAsync call returns early. StopAsync must run first to retry.
-            _app = app;
+            // _app is assigned only once the listener is up, so a failed start (a port in use)
+            // leaves IsRunning false and a later StartAsync call tries again.
+            try
+            {
+                await app.StartAsync(ct);
+            }
+            catch
+            {
+                await app.DisposeAsync();
+                throw;
+            }
 
-            await _app.StartAsync(ct);
+            _app = app;
             ApiRequestLogService.Info($"API listener started. Url={settings.Url}");
         }
 

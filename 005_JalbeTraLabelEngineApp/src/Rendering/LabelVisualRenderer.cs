@@ -372,10 +372,10 @@ namespace JalbeTra.LabelEngine.App.Rendering
                 {
                     formattedText.MaxTextWidth = widthDip;
 
-                    // The +2 and +4 match the slack taken off the layout box, so a measured fit
-                    // matches what is drawn.
-                    var measuredHeight = formattedText.Height + 2;
-                    var measuredWidth = formattedText.WidthIncludingTrailingWhitespace + 4;
+                    // The box passed in already has the margin and slack taken off, so a measured
+                    // fit matches what is drawn.
+                    var measuredHeight = formattedText.Height;
+                    var measuredWidth = formattedText.WidthIncludingTrailingWhitespace;
 
                     if (measuredWidth <= widthDip && measuredHeight <= heightDip)
                     {
@@ -390,9 +390,8 @@ namespace JalbeTra.LabelEngine.App.Rendering
                     var measuredWidth =
                         formattedText.WidthIncludingTrailingWhitespace +
                         Math.Abs(formattedText.OverhangLeading) +
-                        Math.Abs(formattedText.OverhangTrailing) +
-                        4;
-                    var measuredHeight = formattedText.Height + 2;
+                        Math.Abs(formattedText.OverhangTrailing);
+                    var measuredHeight = formattedText.Height;
 
                     if (measuredWidth <= widthDip && measuredHeight <= heightDip)
                     {

@@ -66,4 +66,15 @@ public sealed class RelayJournalTests
         Assert.Equal(RelayDeliveryJournal.EntryState.Processing, reloaded.Get(interrupted)!.State);
         Assert.Null(reloaded.Get(Guid.NewGuid()));
     }
+
+    [Fact]
+    public void UnreadableJournalStartsEmptyAndIsLoggedAsAnError()
+    {
+        Directory.CreateDirectory(AppPaths.SettingsDirectory);
+        File.WriteAllText(AppPaths.RelayJournalPath, "not json");
+
+        Assert.Null(RelayDeliveryJournal.Load().Get(Guid.NewGuid()));
+        Assert.Contains(AutomationLogService.GetSnapshot(), e =>
+            e.Level == AutomationLogLevel.Error && e.Message.StartsWith("Cloud Relay delivery journal could not be read"));
+    }
 }

@@ -44,6 +44,23 @@ public sealed class EmbeddedPrintApiTests
         Assert.Equal(2, row.Copies);
     }
 
+    [Fact]
+    public async Task ListenerThatCouldNotStartIsNotRunningAndStartsOnceThePortIsFree()
+    {
+        var port = LocalServer.FreePort();
+        var settings = new ApiListenerSettings { Enabled = true, Url = $"http://127.0.0.1:{port}", ApiKey = "secret" };
+        await using var api = new EmbeddedPrintApiService();
+        var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+        taken.Start();
+
+        await Assert.ThrowsAnyAsync<IOException>(() => api.StartAsync(settings, (_, _, _) => Task.CompletedTask));
+        Assert.False(api.IsRunning);
+
+        taken.Stop();
+        await api.StartAsync(settings, (_, _, _) => Task.CompletedTask);
+        Assert.True(api.IsRunning);
+    }
+
     [Theory]
     [InlineData(null, OneRow, HttpStatusCode.Unauthorized)]
     [InlineData("wrong", OneRow, HttpStatusCode.Unauthorized)]
