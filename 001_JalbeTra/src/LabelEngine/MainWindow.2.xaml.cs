@@ -268,9 +268,13 @@ public partial class MainWindow : Window
             return;
         }
 
-        // A load failure is not checked here. If the file is unreadable, the previous in-memory
-        // settings are kept and then saved over it.
-        LoadAutomationSettings();
+        // An unreadable file is reported by the load and left as it is, not saved over with the
+        // previous in-memory settings.
+        if (!LoadAutomationSettings())
+        {
+            return;
+        }
+
         _automationSettings.Enabled = true;
 
         if (_automationSettings.WatchJobs.Count == 0)
@@ -289,9 +293,12 @@ public partial class MainWindow : Window
 
     private async void StopAutomation_Click(object sender, RoutedEventArgs e)
     {
-        LoadAutomationSettings();
-        _automationSettings.Enabled = false;
-        SaveAutomationSettings();
+        // An unreadable file is reported by the load and left as it is; automation still stops.
+        if (LoadAutomationSettings())
+        {
+            _automationSettings.Enabled = false;
+            SaveAutomationSettings();
+        }
 
         StopAutomation();
         await StopApiListenerAsync();
@@ -471,14 +478,17 @@ public partial class MainWindow : Window
     private static string PrinterCalibrationPath =>
         Path.Combine(SettingsDirectory, "printer-calibration.json");
 
-    private void LoadPrinterCalibration()
+    /// <summary>
+    /// An unreadable file leaves an empty store (prints use no offsets) and returns false.
+    /// </summary>
+    private bool LoadPrinterCalibration()
     {
         try
         {
             if (!File.Exists(PrinterCalibrationPath))
             {
                 _printerCalibrations = new PrinterCalibrationStore();
-                return;
+                return true;
             }
 
             var json = File.ReadAllText(PrinterCalibrationPath);
@@ -486,10 +496,12 @@ public partial class MainWindow : Window
             _printerCalibrations =
                 JsonSerializer.Deserialize<PrinterCalibrationStore>(json)
                 ?? new PrinterCalibrationStore();
+            return true;
         }
         catch
         {
             _printerCalibrations = new PrinterCalibrationStore();
+            return false;
         }
     }
 
@@ -556,6 +568,14 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(_settings.PrinterName))
         {
             MessageBox.Show("Select a printer first.");
+            return;
+        }
+
+        // The file is read again, so an unreadable one is reported and left as it is rather than
+        // saved over with the empty store, which would drop every other printer's offsets.
+        if (!LoadPrinterCalibration())
+        {
+            MessageBox.Show("Failed to load printer calibration.\n\n" + PrinterCalibrationPath);
             return;
         }
 

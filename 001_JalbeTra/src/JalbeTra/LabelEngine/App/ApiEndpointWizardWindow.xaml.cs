@@ -274,14 +274,22 @@ namespace JalbeTra.LabelEngine.App
             // passes the quoted display name through without escaping it.
             var encoded = System.Convert.ToBase64String(Encoding.Unicode.GetBytes(command));
             // Verb "runas" needs UseShellExecute and shows the elevation prompt; declining it
-            // makes Process.Start throw, and this handler does not catch that.
-            Process.Start(new ProcessStartInfo
+            // makes Process.Start throw, which is reported here rather than crashing the app.
+            try
             {
-                FileName = "powershell.exe",
-                Arguments = "-NoExit -ExecutionPolicy Bypass -EncodedCommand " + encoded,
-                UseShellExecute = true,
-                Verb = "runas"
-            });
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = "powershell.exe",
+                    Arguments = "-NoExit -ExecutionPolicy Bypass -EncodedCommand " + encoded,
+                    UseShellExecute = true,
+                    Verb = "runas"
+                });
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                MessageBox.Show("The elevated PowerShell window was not opened: " + ex.Message, "Open Firewall Rule",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void CopyFirewallCommand_Click(object sender, RoutedEventArgs e)

@@ -27,6 +27,9 @@ public partial class AutomationServiceWindow : Window
 
     private bool _isInstalled;
 
+    /// <summary>Set while an operation has the buttons turned off, so a timer tick leaves them off.</summary>
+    private bool _operationRunning;
+
     public AutomationServiceWindow()
     {
         InitializeComponent();
@@ -73,6 +76,9 @@ public partial class AutomationServiceWindow : Window
             ScmStateText.Text = $"Unknown ({ex.Message})";
             _isInstalled = false;
         }
+
+        // The operation's own finally turns the buttons back on and refreshes.
+        if (_operationRunning) return;
 
         StartButton.IsEnabled = _isInstalled;
         StopButton.IsEnabled = _isInstalled;
@@ -210,8 +216,10 @@ public partial class AutomationServiceWindow : Window
     private void Stop_Click(object sender, RoutedEventArgs e) =>
         RunElevatedCommand("sc.exe", "stop LabelEngineAutomation", "Stopping...");
 
+    // net stop waits until the service has stopped (sc stop only asks), so the start that
+    // follows does not meet a service that is still stopping.
     private void Redeploy_Click(object sender, RoutedEventArgs e) =>
-        RunElevatedCommand("cmd.exe", "/c \"sc stop LabelEngineAutomation & sc start LabelEngineAutomation\"", "Redeploying...");
+        RunElevatedCommand("cmd.exe", "/c \"net stop LabelEngineAutomation & net start LabelEngineAutomation\"", "Redeploying...");
 
     private void Refresh_Click(object sender, RoutedEventArgs e) => Refresh();
 
@@ -319,6 +327,7 @@ public partial class AutomationServiceWindow : Window
 
     private void SetButtonsEnabled(bool enabled)
     {
+        _operationRunning = !enabled;
         StartButton.IsEnabled = enabled;
         StopButton.IsEnabled = enabled;
         RedeployButton.IsEnabled = enabled;

@@ -207,8 +207,13 @@ public partial class CloudRelayWindow : Window
         EndpointsMessageTextBlock.Text = "Loading endpoints...";
         var (endpoints, problem) = await FetchEndpointsAsync();
         // Re-read after the await because Disconnect may have cleared the credential while the
-        // fetch was running.
+        // fetch was running; its result then belongs to the removed pairing and is dropped.
         RefreshEndpointsButton.IsEnabled = _credential != null;
+        if (_credential == null)
+        {
+            EndpointsMessageTextBlock.Text = "";
+            return;
+        }
 
         // On failure the grid is emptied rather than keeping stale rows, and the problem text is
         // shown below.

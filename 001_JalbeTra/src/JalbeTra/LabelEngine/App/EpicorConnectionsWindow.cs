@@ -172,9 +172,9 @@ public partial class EpicorConnectionsWindow : Window
         _selectedConnection.ServiceAccountPassword = ServiceAccountPasswordBox.Password;
         _selectedConnection.ApiKey = ApiKeyTextBox.Text.Trim();
 
-        // Rebinding here resets the selection, which raises SelectionChanged again. That second
-        // save is harmless because the values written are the same.
-        RefreshConnectionsList();
+        // Refreshing the items shows the new name and keeps the selection; rebinding would clear
+        // it, so the item the user just clicked would never be loaded.
+        ConnectionsListBox.Items.Refresh();
         return true;
     }
 

@@ -540,9 +540,9 @@ namespace JalbeTra.LabelEngine.App
                         }
                         else
                         {
-                            // Square symbols follow the larger of the two pointer deltas, so
-                            // dragging along either axis resizes them.
-                            double v = Math.Max(dx, dy);
+                            // Square symbols follow the pointer delta of larger size, so
+                            // dragging along either axis grows or shrinks them.
+                            double v = Math.Abs(dx) >= Math.Abs(dy) ? dx : dy;
                             newW = newH = Math.Max(24, _selected.Width + v);
                         }
 

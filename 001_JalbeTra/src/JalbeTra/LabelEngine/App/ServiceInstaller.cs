@@ -123,8 +123,8 @@ public static class ServiceInstaller
 		}
 		$content | Set-Content $tempCfg
 		secedit /configure /db $tempDb /cfg $tempCfg /areas USER_RIGHTS | Out-Null
-		if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }
 		Remove-Item $tempCfg, $tempDb -ErrorAction SilentlyContinue
+		if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }
 		""";
 
 	/// <summary>
@@ -183,6 +183,9 @@ public static class ServiceInstaller
 		$ErrorActionPreference = 'Stop'
 		$account = '__ACCOUNT__'
 		$password = '__PASSWORD__'
+		# Windows PowerShell drops an empty argument to a native command, so an MSA's empty
+		# password goes to sc.exe as "".
+		if ($password -eq '') { $password = '""' }
 		$exePath = '__EXEPATH__'
 		$serviceName = '__SERVICENAME__'
 		$dataDir = '__DATADIR__'
@@ -191,7 +194,9 @@ public static class ServiceInstaller
 
 		__GRANT_LOGON_RIGHT__
 
-		sc.exe create $serviceName binPath= "$exePath" obj= "$account" password= "$password" start= demand
+		# The image path is stored quoted (\" reaches sc.exe as "), so a folder with spaces cannot
+		# run an executable at an earlier space-separated prefix.
+		sc.exe create $serviceName binPath= "\`"$exePath\`"" obj= "$account" password= "$password" start= demand
 		if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }
 
 		icacls $dataDir /grant "${aclAccount}:(OI)(CI)M" /T
@@ -211,6 +216,9 @@ public static class ServiceInstaller
 		$ErrorActionPreference = 'Stop'
 		$account = '__ACCOUNT__'
 		$password = '__PASSWORD__'
+		# Windows PowerShell drops an empty argument to a native command, so an MSA's empty
+		# password goes to sc.exe as "".
+		if ($password -eq '') { $password = '""' }
 		$serviceName = '__SERVICENAME__'
 		$dataDir = '__DATADIR__'
 		$aclAccount = $account

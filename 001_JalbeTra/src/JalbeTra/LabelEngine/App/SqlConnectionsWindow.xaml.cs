@@ -147,9 +147,9 @@ public partial class SqlConnectionsWindow : Window
 		// Only the name and the raw string are persisted; builder field changes count only after
 		// Build String copies them into the raw box.
 		_selectedConnection.ConnectionString = ConnectionStringTextBox.Text.Trim();
-		// Setting ItemsSource again while the list is live raises SelectionChanged;
-		// _selectedConnection is already saved, so that save succeeds trivially.
-		RefreshConnectionsList();
+		// Refreshing the items shows the new name and keeps the selection; rebinding would clear
+		// it, so the item the user just clicked would never be loaded.
+		ConnectionsListBox.Items.Refresh();
 		return true;
 	}
 

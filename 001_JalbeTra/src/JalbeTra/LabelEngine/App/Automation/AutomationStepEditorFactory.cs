@@ -411,7 +411,9 @@ public static class AutomationStepEditorFactory
         // The same callback fires on focus loss and on selection, so typed and picked connection
         // names both reach the step; an unknown name is kept as typed.
         combo.LostFocus += (_, _) => onChange(combo.Text);
-        combo.SelectionChanged += (_, _) => onChange(combo.Text);
+        // Text still holds the old value while SelectionChanged runs, so a picked item is read
+        // from SelectedItem.
+        combo.SelectionChanged += (_, _) => onChange(combo.SelectedItem as string ?? combo.Text);
         stack.Children.Add(combo);
         return stack;
     }
@@ -586,7 +588,7 @@ public static class AutomationStepEditorFactory
                     {
                         string currentKey = (string)keyBox.Tag;
                         if (!string.IsNullOrWhiteSpace(currentKey) && dict.ContainsKey(currentKey))
-                            dict[currentKey] = valueCombo.Text;
+                            dict[currentKey] = valueCombo.SelectedItem as string ?? valueCombo.Text;
                     };
                     valueBox = valueCombo;
                 }
@@ -615,6 +617,14 @@ public static class AutomationStepEditorFactory
                     string current = (string)keyControl.Tag;
                     string newKey = ReadKey().Trim();
                     if (newKey == current) return;
+
+                    // A key another row already uses is refused and the old key shown again, so
+                    // neither entry is overwritten.
+                    if (dict.ContainsKey(newKey) && !dict.Comparer.Equals(newKey, current))
+                    {
+                        if (keyControl is ComboBox kc) kc.Text = current; else ((TextBox)keyControl).Text = current;
+                        return;
+                    }
 
                     // Falls back to the value box's text when Tag no longer names a live entry, so
                     // a value typed into a row is carried over when its key is given again.

@@ -89,8 +89,19 @@ public partial class UpdateAvailableWindow : Window
             case InstallerDownloadOutcome.Success:
                 ProgressStatusTextBlock.Text =
                     "Download complete. Installing update - LabelEngine will restart automatically...";
-                UpdateCheckService.LaunchInstallerAndShutdown(installerResult.FilePath!);
-                return;
+                // A declined elevation prompt or a failed launch makes Process.Start throw; this
+                // async void handler reports it and offers the download again instead of crashing.
+                try
+                {
+                    UpdateCheckService.LaunchInstallerAndShutdown(installerResult.FilePath!);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, $"The installer could not be started: {ex.Message}",
+                        "Update Not Installed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                break;
             case InstallerDownloadOutcome.HashMismatch:
                 MessageBox.Show(this,
                     "The downloaded installer did not match the expected checksum and was discarded. " +
