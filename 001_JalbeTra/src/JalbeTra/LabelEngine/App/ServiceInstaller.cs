@@ -123,8 +123,8 @@ public static class ServiceInstaller
 		}
 		$content | Set-Content $tempCfg
 		secedit /configure /db $tempDb /cfg $tempCfg /areas USER_RIGHTS | Out-Null
-		Remove-Item $tempCfg, $tempDb -ErrorAction SilentlyContinue
 		if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }
+		Remove-Item $tempCfg, $tempDb -ErrorAction SilentlyContinue
 		""";
 
 	/// <summary>
