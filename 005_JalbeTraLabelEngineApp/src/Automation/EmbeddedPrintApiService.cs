@@ -128,19 +128,21 @@ namespace JalbeTra.LabelEngine.App.Automation
                 }
             });
 
-            // _app is assigned only once the listener is up, so a failed start (a port in use)
-            // leaves IsRunning false and a later StartAsync call tries again.
+            // _app is assigned before StartAsync, so a second call while this one starts returns
+            // early. A failed start (a port in use) clears it again, so IsRunning reports false
+            // and a later StartAsync call tries again.
+            _app = app;
+
             try
             {
-                await app.StartAsync(ct);
+                await _app.StartAsync(ct);
             }
             catch
             {
+                _app = null;
                 await app.DisposeAsync();
                 throw;
             }
-
-            _app = app;
             ApiRequestLogService.Info($"API listener started. Url={settings.Url}");
         }
 
