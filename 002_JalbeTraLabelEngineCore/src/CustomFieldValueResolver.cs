@@ -20,8 +20,8 @@ public sealed class CustomFieldValueResolver
 
     /// <summary>
     /// Print-based types use the row's generated timestamp and fall back to the clock; Current
-    /// types always use the clock. Unknown types behave like StaticText. Dates are formatted with
-    /// the invariant culture, so "/" and ":" print as written on any machine.
+    /// types always use the clock. Unknown types behave like StaticText. "/" and ":" in a format
+    /// print as written on any machine.
     /// </summary>
     public string Resolve(CustomField field, LabelRow row)
     {
@@ -47,15 +47,27 @@ public sealed class CustomFieldValueResolver
             CustomFieldType.CurrentDateTime =>
                 _clock.Now.ToString(string.IsNullOrWhiteSpace(field.DateTimeFormat)
                     ? DefaultDateTimeFormat
-                    : field.DateTimeFormat, CultureInfo.InvariantCulture),
+                    : field.DateTimeFormat, PlainSeparatorCulture()),
 
             CustomFieldType.CurrentDate =>
                 _clock.Now.ToString(string.IsNullOrWhiteSpace(field.DateTimeFormat)
                     ? DefaultDateFormat
-                    : field.DateTimeFormat, CultureInfo.InvariantCulture),
+                    : field.DateTimeFormat, PlainSeparatorCulture()),
 
             _ => field.DefaultValue ?? ""
         };
+    }
+
+    /// <summary>
+    /// The current culture with "/" and ":" as its separators, so month and day names stay local
+    /// while MM/dd/yy prints with slashes.
+    /// </summary>
+    private static CultureInfo PlainSeparatorCulture()
+    {
+        var culture = (CultureInfo)CultureInfo.CurrentCulture.Clone();
+        culture.DateTimeFormat.DateSeparator = "/";
+        culture.DateTimeFormat.TimeSeparator = ":";
+        return culture;
     }
 
     /// <summary>
@@ -77,6 +89,6 @@ public sealed class CustomFieldValueResolver
 
         return parsed.ToString(string.IsNullOrWhiteSpace(format)
             ? defaultFormat
-            : format, CultureInfo.InvariantCulture);
+            : format, PlainSeparatorCulture());
     }
 }
