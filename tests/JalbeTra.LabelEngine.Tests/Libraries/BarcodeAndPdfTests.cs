@@ -79,11 +79,12 @@ public sealed class BarcodeAndPdfTests
         var rows = new[] { new LabelRow { Fields = new() { ["Part"] = "A1" } }, new LabelRow { Fields = new() { ["Part"] = "" } } };
 
         var bytes = renderer.Render(template, rows);
+        var pdf = Encoding.Latin1.GetString(bytes);
         var page = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Import).Pages[0];
 
         // Two pages, and one image: the second row's empty cell leaves its page without a code.
-        Assert.Contains("/Count 2", Encoding.Latin1.GetString(bytes));
-        Assert.Single(Regex.Matches(Encoding.Latin1.GetString(bytes), "/Subtype /Image"));
+        Assert.Contains("/Count 2", pdf);
+        Assert.Single(Regex.Matches(pdf, "/Subtype /Image"));
         Assert.Contains("/F0 14 Tf", Encoding.Latin1.GetString(ContentReader.ReadContent(page).ToContent()));
     }
 
