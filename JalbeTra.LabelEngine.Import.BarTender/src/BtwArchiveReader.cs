@@ -168,7 +168,7 @@ public sealed class BtwArchiveReader
     {
         int start = Position;
         ushort tag = ReadUInt16();
-        if (tag == 0xFFFF)
+        if (tag == NewClassTag)
         {
             ushort schema = ReadUInt16();
             ushort nameLength = ReadUInt16();
@@ -183,16 +183,16 @@ public sealed class BtwArchiveReader
             Position += nameLength;
             return new BtwClassTag(BtwClassTagKind.NewClass, start, name, schema, 0);
         }
-        if (tag == 0x7FFF)
+        if (tag == BigObjectTag)
         {
             uint reference = ReadUInt32();
             // In the 32-bit form the high bit splits class references from object references, and
             // the low 31 bits are the index.
-            return (reference & 0x80000000u) == 0
+            return (reference & BigClassTagBit) == 0
                 ? new BtwClassTag(BtwClassTagKind.ObjectReference, start, null, 0, reference)
                 : new BtwClassTag(BtwClassTagKind.ClassReference, start, null, 0, reference & 0x7FFFFFFFu);
         }
-        return (tag & 0x8000) == 0
+        return (tag & ClassTagBit) == 0
             ? new BtwClassTag(BtwClassTagKind.ObjectReference, start, null, 0, tag)
             : new BtwClassTag(BtwClassTagKind.ClassReference, start, null, 0, (uint)(tag & 0x7FFF));
     }
