@@ -370,7 +370,7 @@ namespace JalbeTra.LabelEngine.App.Automation
 
     public sealed class FolderWatchAutomationService : IDisposable
     {
-        private readonly Func<WatchFolderJob, string, Task> _processFileSync;
+        private readonly Func<WatchFolderJob, string, Task> _processFileAsync;
 
         private readonly List<FileSystemWatcher> _watchers;
 
@@ -380,7 +380,7 @@ namespace JalbeTra.LabelEngine.App.Automation
 
         public FolderWatchAutomationService(Func<WatchFolderJob, string, Task> processFileAsync)
         {
-            _processFileSync = processFileAsync;
+            _processFileAsync = processFileAsync;
             _watchers = new List<FileSystemWatcher>();
             _queuedFiles = new System.Collections.Concurrent.ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
             _cts = new CancellationTokenSource();
@@ -487,7 +487,7 @@ namespace JalbeTra.LabelEngine.App.Automation
                 try
                 {
                     await WaitForFileReadyAsync(path, _cts.Token);
-                    await _processFileSync(job, path);
+                    await _processFileAsync(job, path);
                 }
                 catch (Exception ex)
                 {
@@ -554,7 +554,7 @@ namespace JalbeTra.LabelEngine.App.Automation
         public void Dispose()
         {
             // Cancelling first stops pending readiness waits. Processing already inside
-            // _processFileSync is not given this token.
+            // _processFileAsync is not given this token.
             _cts.Cancel();
             Stop();
             _cts.Dispose();
