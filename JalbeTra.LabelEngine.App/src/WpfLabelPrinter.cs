@@ -38,8 +38,8 @@ namespace JalbeTra.LabelEngine.App
             // makes a 4 x 6 in label 384 x 576.
             bool sheet = pageSetup != null && pageSetup.SheetPrint;
             ticket.PageMediaSize = sheet
-                ? new PageMediaSize(pageSetup!.PageWidthIn * 96.0, pageSetup.PageHeightIn * 96.0)
-                : new PageMediaSize(template.WidthIn * 96.0, template.HeightIn * 96.0);
+                ? new PageMediaSize(pageSetup!.PageWidthIn * LabelVisualRenderer.DipsPerInch, pageSetup.PageHeightIn * LabelVisualRenderer.DipsPerInch)
+                : new PageMediaSize(template.WidthIn * LabelVisualRenderer.DipsPerInch, template.HeightIn * LabelVisualRenderer.DipsPerInch);
             ticket.PageOrientation = PageOrientation.Portrait;
 
             // The imageable area is read only for the diagnostics box; nothing shown uses it for
@@ -107,10 +107,10 @@ namespace JalbeTra.LabelEngine.App
                 // A negative offset shifts the label left or up without shrinking the page, so
                 // part of it can fall off the page edge. A positive offset grows the page by the
                 // same amount, so the whole label still fits.
-                double dx = offsetXIn * 96.0;
-                double dy = offsetYIn * 96.0;
-                double pageWidth = (template.WidthIn * 96.0) + Math.Max(0d, dx);
-                double pageHeight = (template.HeightIn * 96.0) + Math.Max(0d, dy);
+                double dx = offsetXIn * LabelVisualRenderer.DipsPerInch;
+                double dy = offsetYIn * LabelVisualRenderer.DipsPerInch;
+                double pageWidth = (template.WidthIn * LabelVisualRenderer.DipsPerInch) + Math.Max(0d, dx);
+                double pageHeight = (template.HeightIn * LabelVisualRenderer.DipsPerInch) + Math.Max(0d, dy);
 
                 var fixedPage = new FixedPage
                 {
@@ -152,8 +152,8 @@ namespace JalbeTra.LabelEngine.App
         {
             var document = new FixedDocument();
 
-            double pageWidth = pageSetup.PageWidthIn * 96.0;
-            double pageHeight = pageSetup.PageHeightIn * 96.0;
+            double pageWidth = pageSetup.PageWidthIn * LabelVisualRenderer.DipsPerInch;
+            double pageHeight = pageSetup.PageHeightIn * LabelVisualRenderer.DipsPerInch;
 
             // Zero or negative column and row counts are treated as 1 so the batch size is never
             // zero and the loop always advances.
@@ -195,8 +195,8 @@ namespace JalbeTra.LabelEngine.App
 
                     var canvas = _renderer.BuildOutputCanvas(template, batch[i]);
 
-                    FixedPage.SetLeft(canvas, x * 96.0);
-                    FixedPage.SetTop(canvas, y * 96.0);
+                    FixedPage.SetLeft(canvas, x * LabelVisualRenderer.DipsPerInch);
+                    FixedPage.SetTop(canvas, y * LabelVisualRenderer.DipsPerInch);
 
                     fixedPage.Children.Add(canvas);
                 }

@@ -13,7 +13,7 @@ namespace JalbeTra.LabelEngine.App.Rendering
         public const double DipsPerInch = 96.0;
 
         // A DIP is 1/96 inch and a point is 1/72 inch, so 1pt = 1.333... DIP.
-        private const double DipsPerPoint = 96.0 / 72.0;
+        private const double DipsPerPoint = DipsPerInch / 72.0;
 
         private readonly IQrCodeRenderer _qrRenderer;
         private readonly QrPayloadBuilder _qrPayloadBuilder;
