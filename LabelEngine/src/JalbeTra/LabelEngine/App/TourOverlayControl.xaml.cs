@@ -124,11 +124,11 @@ public partial class TourOverlayControl : UserControl
         double left, top;
         if (bounds.HasValue)
         {
-            var bounds2 = bounds.Value;
-            left = bounds2.Left;
-            top = bounds2.Bottom + 16;
+            var targetRect = bounds.Value;
+            left = targetRect.Left;
+            top = targetRect.Bottom + 16;
             if (top + size.Height > canvasHeight - 16)
-                top = bounds2.Top - size.Height - 16;
+                top = targetRect.Top - size.Height - 16;
         }
         else
         {
