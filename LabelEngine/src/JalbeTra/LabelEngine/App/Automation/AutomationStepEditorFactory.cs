@@ -83,7 +83,7 @@ public static class AutomationStepEditorFactory
             _ => "This step type doesn't have a built-in editor - the raw Settings/Parameters/Map below cover every field it uses, so nothing is hidden even for a hand-edited or unrecognized step."
         };
 
-        var border = new Border
+        return new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(27, 42, 56)),
             BorderBrush = new SolidColorBrush(Color.FromRgb(46, 91, 122)),
@@ -99,7 +99,6 @@ public static class AutomationStepEditorFactory
                 TextWrapping = TextWrapping.Wrap
             }
         };
-        return border;
     }
 
     private static UIElement BuildUppercaseField(AutomationStepDefinition step, IReadOnlyList<DesignerSidebarChip> availableFields)
